@@ -1,0 +1,56 @@
+using PayrollSystem.Domain.Enums;
+
+namespace PayrollSystem.Domain.Entities;
+
+public sealed class Employee
+{
+    public Guid Id { get; set; }
+    public string EmployeeNumber { get; set; } = string.Empty;
+    public string FirstName { get; set; } = string.Empty;
+    public string LastName { get; set; } = string.Empty;
+    public string? IdNumber { get; set; }
+    public string? TaxNumber { get; set; }
+    
+    /// <summary>UIF employee number (if applicable).</summary>
+    public string? UifNumber { get; set; }
+
+    public string? Email { get; set; }
+
+    public string? BankName { get; set; }
+    public string? BankAccountNumber { get; set; }
+    public string? BankBranchCode { get; set; }
+    public string? BankAccountType { get; set; }
+
+    public DateTime StartDate { get; set; }
+    public DateTime? EndDate { get; set; }
+
+    public EmployeeType EmployeeType { get; set; } = EmployeeType.Permanent;
+    public PayFrequency PayFrequency { get; set; } = PayFrequency.Monthly;
+    public ShiftType ShiftType { get; set; } = ShiftType.Standard;
+
+    /// <summary>Salary figure used for gross, deductions, and employer cost for the selected <see cref="PayFrequency"/>.</summary>
+    public decimal BasicSalary { get; set; }
+
+    public NmwSector NmwSector { get; set; } = NmwSector.General;
+    public bool IsEtiEligible { get; set; }
+
+    /// <summary>Number of dependants claiming medical aid tax credit. Main member + dependants = total beneficiaries for MTC.</summary>
+    public int NumberOfMedicalAidDependants { get; set; }
+
+    /// <summary>True if employee contributes to a registered medical scheme qualifying for MTC.</summary>
+    public bool HasMedicalAid { get; set; }
+
+    public decimal HoursPerDay { get; set; } = 8m;
+    public decimal HoursPerWeek { get; set; } = 40m;
+    public decimal HourlyRate =>
+        HoursPerWeek > 0
+            ? Math.Round(BasicSalary / (HoursPerWeek * 4.33333m), 4, MidpointRounding.AwayFromZero)
+            : 0m;
+
+    public bool IsTaxable { get; set; } = true;   // false = excluded from PAYE
+    public bool IsUifApplicable { get; set; } = true;
+    public bool IsSdlApplicable { get; set; } = true;
+
+    public bool IsActive { get; set; } = true;
+    public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
+}
