@@ -216,11 +216,9 @@ namespace PayrollSystem.Application.Services
         {
             return shiftType switch
             {
-                ShiftType.Day     => (8m,  40m),
-                ShiftType.Afternoon => (9m,  45m),
-                ShiftType.Night     => (12m, 42m),
-                ShiftType.Rotational => (8m, 40m),
-                ShiftType.FlexHours => (8m, 40m),
+                ShiftType.Standard  => (8m,  40m),
+                ShiftType.NightShift => (12m, 42m),
+                ShiftType.ThreeShiftRotating => (8m, 40m),
                 _                   => (8m,  40m)
             };
         }

@@ -15,7 +15,7 @@ public sealed class SeveranceCalculator
             throw new ArgumentNullException(nameof(employee));
         }
 
-        var qualifiesForSeverance = reason == TerminationReason.Retrenched;
+        var qualifiesForSeverance = reason == TerminationReason.Retrenchment;
         var completedYears = CompletedYears(employee.StartDate, terminationDate);
         var weeklyRate = Round(employee.BasicSalary * MonthsPerYear / WeeksPerYear);
 

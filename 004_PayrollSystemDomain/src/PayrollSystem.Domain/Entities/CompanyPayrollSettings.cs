@@ -16,6 +16,8 @@ public sealed class CompanyPayrollSettings
     public string? UIFReferenceNumber { get; set; }
     /// <summary>SDL reference number (from SARS).</summary>
     public string? SDLReferenceNumber { get; set; }
+    /// <summary>COIDA (Compensation Fund) registration number.</summary>
+    public string? CoidaRegistrationNumber { get; set; }
 
     /// <summary>Is the company registered for PAYE with SARS?</summary>
     public bool IsSarsRegistered { get; set; }
@@ -23,6 +25,8 @@ public sealed class CompanyPayrollSettings
     public bool IsUifRegistered { get; set; }
     /// <summary>Is the company registered for SDL?</summary>
     public bool IsSdlRegistered { get; set; }
+    /// <summary>Is the company registered with the Compensation Fund (COIDA)?</summary>
+    public bool IsCoidaRegistered { get; set; }
 
     // bank details for EFT payments
     public string? BankName { get; set; }

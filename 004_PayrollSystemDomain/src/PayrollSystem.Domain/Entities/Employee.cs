@@ -8,6 +8,7 @@ public sealed class Employee
     public string EmployeeNumber { get; set; } = string.Empty;
     public string FirstName { get; set; } = string.Empty;
     public string LastName { get; set; } = string.Empty;
+    public string? JobTitle { get; set; }
     public string? IdNumber { get; set; }
     public string? TaxNumber { get; set; }
     
@@ -42,6 +43,19 @@ public sealed class Employee
 
     public decimal HoursPerDay { get; set; } = 8m;
     public decimal HoursPerWeek { get; set; } = 40m;
+
+    // Agreed hours per weekday and ordinary working time (employment contract schedule)
+    public decimal HoursMonday { get; set; }
+    public decimal HoursTuesday { get; set; }
+    public decimal HoursWednesday { get; set; }
+    public decimal HoursThursday { get; set; }
+    public decimal HoursFriday { get; set; }
+    public decimal HoursSaturday { get; set; }
+    public decimal HoursSunday { get; set; }
+    public string? OrdinaryStartTime { get; set; }
+    public string? OrdinaryEndTime { get; set; }
+    public string? ScheduleNotes { get; set; }
+
     public decimal HourlyRate =>
         HoursPerWeek > 0
             ? Math.Round(BasicSalary / (HoursPerWeek * 4.33333m), 4, MidpointRounding.AwayFromZero)

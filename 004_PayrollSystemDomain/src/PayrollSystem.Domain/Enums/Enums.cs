@@ -4,7 +4,8 @@ public enum EmployeeType
 {
     Permanent = 1,
     Temporary = 2,
-    Contractor = 3
+    Contractor = 3,
+    Hourly = 4
 }
 
 public enum ShiftType

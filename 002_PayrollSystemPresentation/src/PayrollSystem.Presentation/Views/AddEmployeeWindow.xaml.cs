@@ -32,7 +32,7 @@ public partial class AddEmployeeWindow : Window
         cmbFrequency.SelectedIndex = 0;
         cmbNmwSector.SelectedIndex = 0; // None
 
-        UpdateDefaultHours(ShiftType.General);
+        UpdateDefaultHours(ShiftType.Standard);
         UpdateHourlyRate();
 
         txtBasicSalary.TextChanged += (_, _) => UpdateHourlyRate();
@@ -331,17 +331,17 @@ public partial class AddEmployeeWindow : Window
 
     private decimal GetApplicableNmwRate(NmwSector sector) => sector switch
     {
-        NmwSector.Domestic => _settings?.NmwDomesticWorker ?? 27.58m,
-        NmwSector.Farm => _settings?.NmwFarmWorker ?? 28.79m,
-        NmwSector.EPWP => _settings?.NmwExpandedPublicWorks ?? 15.16m,
+        NmwSector.DomesticWorker => _settings?.NmwDomesticWorker ?? 27.58m,
+        NmwSector.FarmWorker => _settings?.NmwFarmWorker ?? 28.79m,
+        NmwSector.ExpandedPublicWorks => _settings?.NmwExpandedPublicWorks ?? 15.16m,
         _ => _settings?.NationalMinimumWage ?? 28.79m
     };
 
     private static string GetSectorLabel(NmwSector sector) => sector switch
     {
-        NmwSector.Domestic => "Domestic worker",
-        NmwSector.Farm => "Farm worker",
-        NmwSector.EPWP => "Expanded Public Works Programme",
+        NmwSector.DomesticWorker => "Domestic worker",
+        NmwSector.FarmWorker => "Farm worker",
+        NmwSector.ExpandedPublicWorks => "Expanded Public Works Programme",
         _ => "General worker"
     };
 
