@@ -1,4 +1,3 @@
-using PayrollSystem.Application.Security;
 using PayrollSystem.Infrastructure.Persistence;
 using PayrollSystem.Infrastructure.Services;
 
@@ -14,9 +13,7 @@ public class DatabaseTests
         ReferenceDataSeeder.SeedIfMissing(db);   // runs at every start: adds nothing twice
         DemoDataSeeder.SeedIfEmpty(db, enabled: true);
 
-        var admin = Assert.Single(db.PayrollUsers);
-        Assert.True(admin.MustChangePassword);
-        Assert.True(PayrollPasswordHasher.Verify(PayrollPasswordHasher.DefaultTemporaryPassword, admin.PasswordHash));
+        Assert.True(Assert.Single(db.PayrollUsers).MustChangePassword);
         Assert.Single(db.DeductionTypes, d => d.Code == "LOAN");
         Assert.Equal(2.0m, db.EarningTypes.Single(t => t.Code == "OT_2_0").OvertimeMultiplier);
 

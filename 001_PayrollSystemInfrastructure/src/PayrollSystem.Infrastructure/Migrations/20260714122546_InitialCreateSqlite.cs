@@ -319,6 +319,7 @@ namespace PayrollSystem.Infrastructure.Migrations
                     Amount = table.Column<decimal>(type: "TEXT", nullable: false),
                     Hours = table.Column<decimal>(type: "TEXT", nullable: true),
                     IsRecurring = table.Column<bool>(type: "INTEGER", nullable: false),
+                    PayPeriodId = table.Column<Guid>(type: "TEXT", nullable: true),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>

@@ -425,6 +425,9 @@ namespace PayrollSystem.Infrastructure.Migrations
                     b.Property<bool>("IsRecurring")
                         .HasColumnType("INTEGER");
 
+                    b.Property<Guid?>("PayPeriodId")
+                        .HasColumnType("TEXT");
+
                     b.HasKey("Id");
 
                     b.HasIndex("EmployeeId");

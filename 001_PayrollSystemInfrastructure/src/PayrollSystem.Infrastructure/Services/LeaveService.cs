@@ -412,6 +412,44 @@ public sealed class LeaveService
         return totalUnpaidDeduction;
     }
 
+    /// <summary>
+    /// Called when a payroll run is replaced — undoes PostLeaveToPayroll for that run.
+    /// Moves the days back from taken to pending and marks the requests as not posted.
+    /// </summary>
+    public void ReverseLeaveForPayrollRun(Guid payrollRunId)
+    {
+        List<LeaveTransaction> transactions = [.. _db.LeaveTransactions
+            .Where(t => t.PayrollRunId == payrollRunId && t.LeaveRequestId != null)];
+
+        foreach (LeaveTransaction transaction in transactions)
+        {
+            LeaveRequest? request = _db.LeaveRequests.FirstOrDefault(r => r.Id == transaction.LeaveRequestId);
+            Employee? employee = _db.Employees.FirstOrDefault(e => e.Id == transaction.EmployeeId);
+            if (request is not null && employee is not null)
+            {
+                (int cycleYear, _, _) = GetLeaveCycle(employee.StartDate, request.FromDate);
+                EmployeeLeaveBalance? balance = _db.EmployeeLeaveBalances
+                    .FirstOrDefault(b => b.EmployeeId == request.EmployeeId
+                        && b.LeaveTypeId == request.LeaveTypeId
+                        && b.LeaveYear == cycleYear);
+
+                if (balance is not null)
+                {
+                    balance.TakenDays = Math.Max(0, balance.TakenDays - request.WorkingDays);
+                    balance.PendingDays += request.WorkingDays;
+                    balance.UpdatedUtc = DateTime.UtcNow;
+                }
+
+                request.IsPostedToPayroll = false;
+                request.PayrollRunId = null;
+            }
+
+            _ = _db.LeaveTransactions.Remove(transaction);
+        }
+
+        _ = _db.SaveChanges();
+    }
+
     // ─────────────────────────────────────────────────────────────────
     // TERMINATION LEAVE PAYOUT
     // ─────────────────────────────────────────────────────────────────

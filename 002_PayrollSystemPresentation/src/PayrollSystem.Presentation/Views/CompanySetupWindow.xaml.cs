@@ -73,6 +73,62 @@ namespace PayrollSystem.Presentation.Views
             combo.SelectedIndex = 0;
         }
 
+        private void BtnSave_Click(object sender, RoutedEventArgs e)
+        {
+            if (string.IsNullOrWhiteSpace(txtCompanyName.Text))
+            {
+                ShowWarning("Please enter the company name.");
+                return;
+            }
+
+            if (!int.TryParse(txtDefaultPayDay.Text, out var payDay) || payDay < 1 || payDay > 31)
+            {
+                ShowWarning("Default pay day must be a day of the month from 1 to 31.");
+                return;
+            }
+
+            var settings = _existingId.HasValue
+                ? _db.CompanySettings.FirstOrDefault(c => c.Id == _existingId.Value)
+                : null;
+            if (settings is null)
+            {
+                settings = new CompanyPayrollSettings { Id = Guid.NewGuid() };
+                _db.CompanySettings.Add(settings);
+            }
+
+            settings.CompanyName = txtCompanyName.Text.Trim();
+            settings.PAYEReferenceNumber = NullIfEmpty(txtPayeReference.Text);
+            settings.UIFReferenceNumber = NullIfEmpty(txtUifReference.Text);
+            settings.SDLReferenceNumber = NullIfEmpty(txtSdlReference.Text);
+            settings.DefaultPayDay = payDay;
+            settings.BankName = NullIfEmpty(txtBankName.Text);
+            settings.BankAccountNumber = NullIfEmpty(txtBankAccount.Text);
+            settings.BankBranchCode = NullIfEmpty(txtBankBranch.Text);
+            settings.BankAccountType = (cmbBankAccountType.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString();
+            settings.PaymentReferencePrefix = NullIfEmpty(txtPaymentPrefix.Text);
+            settings.JournalSalariesAccount = txtJournalSalaries.Text.Trim();
+            settings.JournalPayeAccount = txtJournalPaye.Text.Trim();
+            settings.JournalUifAccount = txtJournalUif.Text.Trim();
+            settings.JournalSdlAccount = txtJournalSdl.Text.Trim();
+            settings.JournalBankAccount = txtJournalBank.Text.Trim();
+            settings.JournalEmployerUifAccount = txtJournalErUif.Text.Trim();
+            settings.JournalEmployerSdlAccount = txtJournalErSdl.Text.Trim();
+
+            try
+            {
+                _db.SaveChanges();
+                _existingId = settings.Id;
+                AuditTrailWindow.Log(_db, "Setup", "Save Company Setup", "Company Setup",
+                    $"Company '{settings.CompanyName}' saved");
+                txtStatus.Text = "Company details saved.";
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not save company details.\n\n" + ex.Message, "Company Setup",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
         private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
 
         private static string? NullIfEmpty(string value)

@@ -79,7 +79,7 @@ public partial class EmploymentContractWindow : Window
             ?? new Domain.Entities.CompanyPayrollSettings { CompanyName = string.Empty };
 
         PreviewViewer.Document = DomesticContractBuilder.Build(
-            kind, company, item.Employee, TxtAddress.Text, includeEmployerSignature: false);
+            kind, company, item.Employee, TxtAddress.Text, blankTemplate: false);
     }
 
     private void BtnDownloadPdf_Click(object sender, RoutedEventArgs e)
@@ -107,7 +107,7 @@ public partial class EmploymentContractWindow : Window
                 var company = _db.CompanySettings.OrderByDescending(c => c.CreatedUtc).FirstOrDefault()
                     ?? new Domain.Entities.CompanyPayrollSettings();
                 var lines = DomesticContractBuilder.BuildPdfLines(
-                    kind, company, item.Employee, TxtAddress.Text, includeEmployerSignature: false);
+                    kind, company, item.Employee, TxtAddress.Text, blankTemplate: false);
                 DomesticContractBuilder.WritePdf(dialog.FileName, lines);
             }
 

@@ -570,9 +570,133 @@ public partial class PayrollResultsWindow : Window
         return sb.ToString();
     }
 
-    private void BtnExportBank_Click(object sender, RoutedEventArgs e) => ExportBankFile(Application.Services.BankExportFormat.BankXml);
+    private void BtnExportBank_Click(object sender, RoutedEventArgs e) => ExportBankFile(Application.Services.BankExportFormat.GenericCsv);
 
-    private void BtnExportAcb_Click(object sender, RoutedEventArgs e) => ExportBankFile(Application.Services.BankExportFormat.Acb);
+    private void BtnExportAcb_Click(object sender, RoutedEventArgs e) => ExportBankFile(Application.Services.BankExportFormat.AcbCsv);
+
+    private void ExportBankFile(Application.Services.BankExportFormat format)
+    {
+        if (!TryLoadSelectedRun("Bank Export", out var run, out var period, out var company, out var periodLabel))
+        {
+            return;
+        }
+
+        var employees = _db.Employees.AsNoTracking().ToDictionary(x => x.Id);
+        var lines = Application.Services.BankPaymentExportService.BuildLinesFromPayroll(run.Items, employees, company, periodLabel);
+        var paymentDate = new DateTime(period.Year, period.Month,
+            Math.Min(company.DefaultPayDay, DateTime.DaysInMonth(period.Year, period.Month)));
+        var result = new Application.Services.BankPaymentExportService()
+            .BuildExport(format, company, lines, paymentDate, periodLabel);
+
+        if (!result.IsSuccess)
+        {
+            MessageBox.Show(result.Message, "Bank Export", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        var dialog = new SaveFileDialog
+        {
+            Title = "Save bank payment file",
+            FileName = result.SuggestedFileName,
+            Filter = "CSV files (*.csv)|*.csv"
+        };
+
+        if (dialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        File.WriteAllText(dialog.FileName, result.FileContent);
+
+        // Monthly leave accrual runs when the EFT file is generated (months already accrued are skipped).
+        new Infrastructure.Services.LeaveService(_db).AccrueLeaveForMonth(period.Year, period.Month);
+
+        txtStatus.Text = result.Message;
+        MessageBox.Show(
+            result.Message + (result.Warnings.Count > 0 ? "\n\nWarnings:\n" + string.Join("\n", result.Warnings) : string.Empty),
+            "Bank Export",
+            MessageBoxButton.OK,
+            result.Warnings.Count > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
+    }
+
+    private void BtnExportJournal_Click(object sender, RoutedEventArgs e)
+    {
+        if (!TryLoadSelectedRun("Export Journal", out var run, out var period, out var company, out var periodLabel))
+        {
+            return;
+        }
+
+        var dialog = new SaveFileDialog
+        {
+            Title = "Save payroll journal",
+            FileName = $"Journal_{periodLabel}.csv",
+            Filter = "Generic journal (*.csv)|*.csv|Sage journal (*.csv)|*.csv|Xero journal (*.csv)|*.csv"
+        };
+
+        if (dialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        var format = dialog.FilterIndex switch
+        {
+            2 => Application.Services.JournalExportFormat.Sage,
+            3 => Application.Services.JournalExportFormat.Xero,
+            _ => Application.Services.JournalExportFormat.Generic
+        };
+
+        var itemIds = run.Items.Select(i => i.Id).ToList();
+        var lines = _db.PayslipLines.AsNoTracking().Where(l => itemIds.Contains(l.PayrollRunItemId)).ToList();
+        var totals = Application.Services.JournalExportService.SummariseRun(run.Items, lines);
+        var result = new Application.Services.JournalExportService().BuildPayrollJournal(
+            format, company, period.EndDate, periodLabel,
+            totals.Gross, totals.Paye, totals.UifEmp, totals.UifEr, totals.Sdl, totals.Net);
+
+        if (!result.IsSuccess)
+        {
+            MessageBox.Show(result.Message, "Export Journal", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        File.WriteAllText(dialog.FileName, result.FileContent);
+        txtStatus.Text = result.Message;
+        MessageBox.Show(result.Message, "Export Journal", MessageBoxButton.OK, MessageBoxImage.Information);
+    }
+
+    private bool TryLoadSelectedRun(string caption, out PayrollRun run, out PayPeriod period,
+        out CompanyPayrollSettings company, out string periodLabel)
+    {
+        run = null!;
+        period = null!;
+        company = null!;
+        periodLabel = string.Empty;
+
+        if (dgPayrollRuns.SelectedItem is not PayrollRunRow selectedRun)
+        {
+            MessageBox.Show("Please select a payroll run first.", caption, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+
+        var settings = _db.CompanySettings.AsNoTracking().OrderByDescending(c => c.CreatedUtc).FirstOrDefault();
+        if (settings is null)
+        {
+            MessageBox.Show("Company setup has not been completed.", caption, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+
+        var found = _db.PayrollRuns.AsNoTracking().Include(r => r.Items).FirstOrDefault(r => r.Id == selectedRun.Id);
+        var foundPeriod = found is null ? null : _db.PayPeriods.AsNoTracking().FirstOrDefault(p => p.Id == found.PayPeriodId);
+        if (found is null || foundPeriod is null)
+        {
+            return false;
+        }
+
+        run = found;
+        period = foundPeriod;
+        company = settings;
+        periodLabel = selectedRun.PeriodDisplay;
+        return true;
+    }
 
     private void BtnRefresh_Click(object sender, RoutedEventArgs e) => LoadPayrollRuns();
 

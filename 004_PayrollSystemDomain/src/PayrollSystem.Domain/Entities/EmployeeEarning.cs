@@ -17,5 +17,8 @@ public sealed class EmployeeEarning
     /// <summary>True if this earning recurs every pay period (e.g. monthly salary).</summary>
     public bool IsRecurring { get; set; }
 
+    /// <summary>For a one-off earning: the pay period whose run paid it (it is not paid in any other period).</summary>
+    public Guid? PayPeriodId { get; set; }
+
     public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
 }
