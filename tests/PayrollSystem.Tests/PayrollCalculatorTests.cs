@@ -102,4 +102,21 @@ public class PayrollCalculatorTests
         var paye = Run(withMedical).Items.Single().Lines.Single(l => l.Description == PayrollCalculator.DESC_PAYE).Amount;
         Assert.Equal(4783.08m - (364m + 246m + 246m), paye);
     }
+
+    [Fact]
+    public void A_weekly_employee_gets_paye_and_uif_for_one_week()
+    {
+        var weekly = Worker(10_000m);
+        weekly.PayFrequency = PayFrequency.Weekly;
+        var result = Calculate(weekly);
+
+        // R520 000 a year: (121 475 + 36% × 7 200 − 17 235) / 52; UIF on the monthly ceiling, for one week.
+        Assert.Equal(2054.46m, result.Paye);
+        Assert.Equal(40.87m, result.UifEmployee);
+
+        var lowPaid = Worker(1_800m);
+        lowPaid.PayFrequency = PayFrequency.Weekly;
+        Assert.Equal(18.00m, Calculate(lowPaid).UifEmployee);
+        Assert.Equal(0m, Calculate(lowPaid).Paye);
+    }
 }

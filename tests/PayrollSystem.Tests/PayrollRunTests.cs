@@ -178,4 +178,20 @@ public sealed class PayrollRunTests : IDisposable
         Assert.Equal(totals.UifEmp + totals.UifEr, Amount("2202", 4));
         Assert.Equal(run.Items.Sum(i => i.NetPay), Amount("1100", 4));
     }
+
+    [Fact]
+    public void Emp501_takes_the_eti_credit_off_the_month_as_emp201_does()
+    {
+        var item = new PayrollRunItem { Id = Guid.NewGuid(), EmployeeId = _withLoan.Id, GrossPay = 4_000m, NetPay = 3_460m };
+        item.Lines.AddRange([
+            new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_PAYE, Amount = 500m, IsDeduction = true },
+            new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_UIF_EMPLOYEE, Amount = 40m, IsDeduction = true },
+            new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_UIF_EMPLOYER, Amount = 40m, IsEmployerContribution = true },
+            new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_ETI, Amount = 300m, IsEmployerContribution = true }]);
+        _test.Db.PayrollRuns.Add(new PayrollRun { Id = Guid.NewGuid(), PayPeriodId = _february.Id, Items = [item] });
+        _test.Db.SaveChanges();
+
+        var february = new Emp501ReportService(_test.Db).BuildReport(2026).Lines.Single(l => l.Period == "2026-02");
+        Assert.Equal(500m - 300m + 40m + 40m, february.Emp201Total);
+    }
 }

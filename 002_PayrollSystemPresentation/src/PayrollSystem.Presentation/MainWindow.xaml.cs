@@ -153,7 +153,7 @@ public partial class MainWindow : Window
         => OpenWindow<Views.Irp5CertificatesWindow>();
 
     private void BtnLeaveRequests_Click(object sender, RoutedEventArgs e)
-        => OpenWindow<LeaveRequestWindow>();
+        => OpenWindow<LeaveRequestWindow>(w => w.SetCurrentUser(_currentUser?.Username ?? "Admin"));
 
     private void BtnLeaveBalances_Click(object sender, RoutedEventArgs e)
         => OpenWindow<LeaveBalanceWindow>();
@@ -240,7 +240,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OpenWindow<T>() where T : Window
+    private void OpenWindow<T>(Action<T>? configure = null) where T : Window
     {
         if (_serviceProvider.GetService(typeof(T)) is not T win)
         {
@@ -253,6 +253,7 @@ public partial class MainWindow : Window
         }
 
         win.Owner = this;
+        configure?.Invoke(win);
         win.ShowDialog();
         RefreshFooter(); // refresh after dialog closes
     }

@@ -10,7 +10,7 @@ public static class DemoDataSeeder
 {
     public const string DemoHouseholdName = "Van der Berg Household (Demo)";
 
-    public static void SeedIfEmpty(PayrollDbContext db, bool enabled)
+    public static void SeedIfEmpty(PayrollDbContext db, bool enabled, DateTime? today = null)
     {
         if (!enabled)
             return;
@@ -22,7 +22,7 @@ public static class DemoDataSeeder
         var workers = SeedWorkers(db);
         SeedPayPeriods(db);
         SeedPublicHolidays2026(db);
-        SeedLeaveBalances(db, workers);
+        SeedLeaveBalances(db, workers, today ?? DateTime.Today);
         db.SaveChanges();
     }
 
@@ -292,7 +292,7 @@ public static class DemoDataSeeder
         }
     }
 
-    private static void SeedLeaveBalances(PayrollDbContext db, Employee[] workers)
+    private static void SeedLeaveBalances(PayrollDbContext db, Employee[] workers, DateTime today)
     {
         if (db.EmployeeLeaveBalances.Any())
             return;
@@ -307,13 +307,14 @@ public static class DemoDataSeeder
         foreach (var w in workers)
         {
             var cycleStart = new DateTime(w.StartDate.Year, w.StartDate.Month, w.StartDate.Day);
-            while (cycleStart.AddYears(1) <= DateTime.Today)
+            while (cycleStart.AddYears(1) <= today)
                 cycleStart = cycleStart.AddYears(1);
 
             var cycleEnd = cycleStart.AddYears(1).AddDays(-1);
-            var leaveYear = Math.Max(1, DateTime.Today.Year - w.StartDate.Year + 1);
+            // Same key as LeaveService: the cycle that began at the last work anniversary
+            var leaveYear = Math.Max(1, cycleStart.Year - w.StartDate.Year + 1);
 
-            var monthsWorked = Math.Max(0, (DateTime.Today.Year - cycleStart.Year) * 12 + DateTime.Today.Month - cycleStart.Month);
+            var monthsWorked = Math.Max(0, (today.Year - cycleStart.Year) * 12 + today.Month - cycleStart.Month);
             var annualAccrued = Math.Min(15m, Math.Round(monthsWorked * (15m / 12m), 2));
 
             db.EmployeeLeaveBalances.Add(new EmployeeLeaveBalance

@@ -57,8 +57,10 @@ public sealed class Emp501ReportService
             var uifEmp = Sum("UIF - Employee");
             var uifEr = Sum("UIF - Employer");
             var sdl = Sum("SDL - Employer");
+            var eti = Sum("ETI - Employer Credit");
             var uifTotal = uifEmp + uifEr;
-            var emp201 = paye + uifEmp + uifEr + sdl;
+            // ETI credit reduces PAYE remitted, as on the EMP201 report
+            var emp201 = Math.Max(0, paye - eti + uifEmp + uifEr + sdl);
 
             monthlyLines.Add(new Emp501MonthlyLineDto
             {

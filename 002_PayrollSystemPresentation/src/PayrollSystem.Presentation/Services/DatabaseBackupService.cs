@@ -1,11 +1,14 @@
 using System.IO;
 using Microsoft.Data.SqlClient;
+using Microsoft.Data.Sqlite;
+using PayrollSystem.Infrastructure.Persistence;
 
 namespace PayrollSystem.Presentation.Services;
 
 /// <summary>
 /// Backs up the current database using SQL Server's native BACKUP DATABASE
-/// statement, writing a .bak file you can store anywhere.
+/// statement, writing a .bak file you can store anywhere. A connection string that
+/// names no database is the program's SQLite file: it is copied with SQLite's online backup.
 /// </summary>
 public sealed class DatabaseBackupService
 {
@@ -34,7 +37,7 @@ public sealed class DatabaseBackupService
 
         if (string.IsNullOrWhiteSpace(databaseName))
         {
-            throw new InvalidOperationException("Database name missing from connection string.");
+            return await BackupSqliteAsync(connectionString, backupFilePath);
         }
 
         var sql = $@"
@@ -50,6 +53,17 @@ WITH INIT, COPY_ONLY, COMPRESSION, STATS = 10;";
         command.CommandTimeout = 0;
 
         await command.ExecuteNonQueryAsync();
+        return backupFilePath;
+    }
+
+    private static async Task<string> BackupSqliteAsync(string connectionString, string backupFilePath)
+    {
+        await using var source = new SqliteConnection(SqliteConnectionHelper.Resolve(connectionString));
+        await using var destination = new SqliteConnection(
+            new SqliteConnectionStringBuilder { DataSource = backupFilePath, Pooling = false }.ToString());
+        await source.OpenAsync();
+        await destination.OpenAsync();
+        source.BackupDatabase(destination);
         return backupFilePath;
     }
 }

@@ -139,13 +139,13 @@ namespace PayrollSystem.Application.Services
                 if (taxableIncomeAfterRf < 0m)
                     taxableIncomeAfterRf = 0m;
 
-                paye = CalculateMonthlyPaye(taxableIncomeAfterRf, taxYear, employee);
+                paye = CalculateMonthlyPaye(taxableIncomeAfterRf, taxYear, employee, annualisationFactor);
 
                 if (employee.HasMedicalAid && medicalTaxCredit is not null)
                 {
                     var mtcMonthly = CalculateMedicalTaxCredit(
                         employee.NumberOfMedicalAidDependants, medicalTaxCredit);
-                    paye = Math.Max(0m, Round(paye - mtcMonthly));
+                    paye = Math.Max(0m, Round(paye - ConvertFromMonthly(mtcMonthly, employee.PayFrequency)));
                 }
             }
 
@@ -155,12 +155,12 @@ namespace PayrollSystem.Application.Services
             if (employee.IsUifApplicable)
             {
                 var monthlyGrossForUif = ConvertToMonthlyEquivalent(gross, employee.PayFrequency);
-                uifEmployee = CalculateUif(monthlyGrossForUif,
+                uifEmployee = ConvertFromMonthly(CalculateUif(monthlyGrossForUif,
                     statutorySettings.UifMonthlyCeiling,
-                    statutorySettings.UifEmployeePercentage);
-                uifEmployer = CalculateUif(monthlyGrossForUif,
+                    statutorySettings.UifEmployeePercentage), employee.PayFrequency);
+                uifEmployer = ConvertFromMonthly(CalculateUif(monthlyGrossForUif,
                     statutorySettings.UifMonthlyCeiling,
-                    statutorySettings.UifEmployerPercentage);
+                    statutorySettings.UifEmployerPercentage), employee.PayFrequency);
             }
 
             // ── SDL ──────────────────────────────────────────────────────
@@ -173,7 +173,9 @@ namespace PayrollSystem.Application.Services
             if (statutorySettings.EtiEnabled && employee.IsEtiEligible)
             {
                 var monthlyGrossForEti = ConvertToMonthlyEquivalent(gross, employee.PayFrequency);
-                eti = _eti.Calculate(employee, monthlyGrossForEti, periodDate, statutorySettings.EtiEnabled);
+                eti = ConvertFromMonthly(
+                    _eti.Calculate(employee, monthlyGrossForEti, periodDate, statutorySettings.EtiEnabled),
+                    employee.PayFrequency);
             }
 
             // ── ASSIGN TO RESULT ────────────────────────────────────────
@@ -241,10 +243,16 @@ namespace PayrollSystem.Application.Services
         private static decimal ConvertToMonthlyEquivalent(decimal amount, PayFrequency frequency) =>
             frequency switch
             {
-                PayFrequency.Weekly      => Round(amount / 52m * 12m),
-                PayFrequency.Fortnightly => Round(amount / 26m * 12m),
+                PayFrequency.Weekly      => Round(amount * 52m / 12m),
+                PayFrequency.Fortnightly => Round(amount * 26m / 12m),
                 _                        => amount
             };
+
+        /// <summary>A monthly amount (UIF, ETI, medical tax credit) for one pay period of the given frequency.</summary>
+        private static decimal ConvertFromMonthly(decimal monthlyAmount, PayFrequency frequency) =>
+            frequency == PayFrequency.Monthly
+                ? monthlyAmount
+                : Round(monthlyAmount * 12m / GetAnnualisationFactor(frequency));
 
         // ── RETIREMENT FUND ────────────────────────────────────────────────
 
@@ -292,12 +300,13 @@ namespace PayrollSystem.Application.Services
         }
 
         /// <summary>
-        /// SARS annual PAYE method. Returns the annual tax divided by 12.
+        /// SARS annual PAYE method. Returns the annual tax for one pay period (divided by 12, 26 or 52).
         /// </summary>
         private static decimal CalculateMonthlyPaye(
             decimal              annualTaxableIncome,
             SarsTaxYear          taxYear,
-            Employee             employee)
+            Employee             employee,
+            int                  periodsPerYear)
         {
             if (taxYear.Brackets is null || taxYear.Brackets.Count == 0)
                 return 0m;
@@ -317,7 +326,7 @@ namespace PayrollSystem.Application.Services
             if (age >= 75) annualTax -= taxYear.TertiaryRebate;
             if (annualTax < 0m) annualTax = 0m;
 
-            return Round(annualTax / 12m);
+            return Round(annualTax / periodsPerYear);
         }
 
         private static int CalculateAge(Employee employee)

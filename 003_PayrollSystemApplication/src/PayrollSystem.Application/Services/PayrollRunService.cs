@@ -181,8 +181,8 @@ namespace PayrollSystem.Application.Services
         private static decimal ConvertToMonthlyEquivalent(decimal amount, PayrollSystem.Domain.Enums.PayFrequency frequency) =>
             frequency switch
             {
-                PayrollSystem.Domain.Enums.PayFrequency.Weekly      => Round(amount / 52m * 12m),
-                PayrollSystem.Domain.Enums.PayFrequency.Fortnightly => Round(amount / 26m * 12m),
+                PayrollSystem.Domain.Enums.PayFrequency.Weekly      => Round(amount * 52m / 12m),
+                PayrollSystem.Domain.Enums.PayFrequency.Fortnightly => Round(amount * 26m / 12m),
                 _                        => amount
             };
 
