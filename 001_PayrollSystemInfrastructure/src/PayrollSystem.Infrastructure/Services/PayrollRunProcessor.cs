@@ -45,6 +45,22 @@ public sealed class PayrollRunProcessor
             ?? throw new InvalidOperationException("No active statutory settings (UIF/SDL/PAYE rates).");
 
         using var transaction = _db.Database.BeginTransaction();
+        try
+        {
+            var run = SaveRun(period, taxYear, statutory, runByUsername);
+            transaction.Commit();
+            return run;
+        }
+        catch
+        {
+            // The rolled-back changes must not stay tracked (and be saved later by another window).
+            _db.ChangeTracker.Clear();
+            throw;
+        }
+    }
+
+    private PayrollRun SaveRun(PayPeriod period, SarsTaxYear taxYear, StatutorySettings statutory, string runByUsername)
+    {
         RemoveEarlierRuns(period.Id);
 
         var employees = _db.Employees.Where(e => e.IsActive).OrderBy(e => e.EmployeeNumber).ToList();
@@ -109,7 +125,6 @@ public sealed class PayrollRunProcessor
 
         _db.SaveChanges();
         _leaveService.AccrueLeaveForMonth(period.Year, period.Month);
-        transaction.Commit();
         return run;
     }
 
