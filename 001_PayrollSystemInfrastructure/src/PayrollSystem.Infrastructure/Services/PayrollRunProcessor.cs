@@ -24,12 +24,18 @@ public sealed class PayrollRunProcessor
         _leaveService = new LeaveService(db);
     }
 
+    private IQueryable<SarsTaxYear> ActiveTaxYears =>
+        _db.SarsTaxYears.Include(t => t.Brackets).Where(t => t.IsActive);
+
+    private IQueryable<StatutorySettings> ActiveStatutorySettings =>
+        _db.StatutorySettings.Where(s => s.IsActive).OrderByDescending(s => s.EffectiveFrom);
+
     /// <summary>Pre-flight checks (PayrollValidationService) on the company, statutory settings, tax table and active employees.</summary>
     public PayrollValidationReportDto Validate() =>
         new PayrollValidationService().BuildReport(
             _db.CompanySettings.AsNoTracking().OrderByDescending(c => c.CreatedUtc).FirstOrDefault(),
-            _db.StatutorySettings.AsNoTracking().Where(s => s.IsActive).OrderByDescending(s => s.EffectiveFrom).FirstOrDefault(),
-            _db.SarsTaxYears.AsNoTracking().Include(t => t.Brackets).FirstOrDefault(t => t.IsActive),
+            ActiveStatutorySettings.AsNoTracking().FirstOrDefault(),
+            ActiveTaxYears.AsNoTracking().FirstOrDefault(),
             _db.Employees.AsNoTracking().Where(e => e.IsActive).ToList());
 
     public PayrollRun Run(Guid payPeriodId, string runByUsername)
@@ -39,9 +45,9 @@ public sealed class PayrollRunProcessor
         if (period.IsClosed)
             throw new InvalidOperationException($"Pay period {period.Year}-{period.Month:00} is closed. Re-open it to run payroll again.");
 
-        var taxYear = _db.SarsTaxYears.Include(t => t.Brackets).FirstOrDefault(t => t.IsActive)
+        var taxYear = ActiveTaxYears.FirstOrDefault()
             ?? throw new InvalidOperationException("No active SARS tax table for PAYE.");
-        var statutory = _db.StatutorySettings.Where(s => s.IsActive).OrderByDescending(s => s.EffectiveFrom).FirstOrDefault()
+        var statutory = ActiveStatutorySettings.FirstOrDefault()
             ?? throw new InvalidOperationException("No active statutory settings (UIF/SDL/PAYE rates).");
 
         using var transaction = _db.Database.BeginTransaction();
