@@ -117,6 +117,21 @@ public sealed class PayrollRunTests : IDisposable
     }
 
     [Fact]
+    public void A_run_pays_only_the_employees_employed_in_the_period()
+    {
+        var newHire = _test.AddEmployee("E003", 6_000m, e => e.StartDate = new DateTime(2026, 2, 15));
+        var leaver = _test.AddEmployee("E004", 6_000m, e => e.EndDate = new DateTime(2026, 1, 31));
+
+        var january = Run(_january);
+        Assert.DoesNotContain(january.Items, i => i.EmployeeId == newHire.Id);
+        Assert.Contains(january.Items, i => i.EmployeeId == leaver.Id);
+
+        var february = Run(_february);
+        Assert.Contains(february.Items, i => i.EmployeeId == newHire.Id);
+        Assert.DoesNotContain(february.Items, i => i.EmployeeId == leaver.Id);
+    }
+
+    [Fact]
     public void A_closed_period_is_refused()
     {
         _january.IsClosed = true;

@@ -69,7 +69,9 @@ public sealed class PayrollRunProcessor
     {
         RemoveEarlierRuns(period.Id);
 
-        var employees = _db.Employees.Where(e => e.IsActive).OrderBy(e => e.EmployeeNumber).ToList();
+        var employees = _db.Employees
+            .Where(e => e.IsActive && e.StartDate <= period.EndDate && (e.EndDate == null || e.EndDate >= period.StartDate))
+            .OrderBy(e => e.EmployeeNumber).ToList();
         var employeeIds = employees.Select(e => e.Id).ToList();
         var earningTypes = _db.EarningTypes.ToList();
         var deductionTypes = _db.DeductionTypes.ToList();

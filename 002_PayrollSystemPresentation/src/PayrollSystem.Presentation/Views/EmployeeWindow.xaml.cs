@@ -167,8 +167,7 @@ public partial class EmployeeWindow : Window
         }
         catch (System.Exception ex)
         {
-            var pending = _db.ChangeTracker.Entries<Employee>().FirstOrDefault(x => x.Entity.Id == emp.Id && x.State == EntityState.Deleted);
-            if (pending != null) pending.State = EntityState.Unchanged;
+            _db.ChangeTracker.Clear();
 
             MessageBox.Show(
                 "Cannot delete this employee.\n\n" + ex.Message,

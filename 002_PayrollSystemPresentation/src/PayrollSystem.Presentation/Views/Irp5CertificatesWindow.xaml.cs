@@ -221,7 +221,7 @@ public partial class Irp5CertificatesWindow : Window
         if (dlg.ShowDialog(this) != true)
             return;
 
-        File.WriteAllText(dlg.FileName, result.FileContent, System.Text.Encoding.UTF8);
+        File.WriteAllText(dlg.FileName, result.FileContent, new UTF8Encoding(false));
 
         var message = result.Message;
         if (result.Warnings.Count > 0)
