@@ -118,5 +118,6 @@ public class PayrollCalculatorTests
         lowPaid.PayFrequency = PayFrequency.Weekly;
         Assert.Equal(18.00m, Calculate(lowPaid).UifEmployee);
         Assert.Equal(0m, Calculate(lowPaid).Paye);
+        Assert.Equal(45m, lowPaid.HourlyRate);                  // R1 800 for one 40-hour week
     }
 }

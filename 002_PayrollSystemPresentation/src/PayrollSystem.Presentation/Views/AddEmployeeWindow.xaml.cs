@@ -37,6 +37,7 @@ public partial class AddEmployeeWindow : Window
 
         txtBasicSalary.TextChanged += (_, _) => UpdateHourlyRate();
         txtHoursPerWeek.TextChanged += (_, _) => UpdateHourlyRate();
+        cmbFrequency.SelectionChanged += (_, _) => UpdateHourlyRate();
     }
 
     public void LoadEmployeeForEdit(Guid employeeId)
@@ -122,7 +123,7 @@ public partial class AddEmployeeWindow : Window
 
         if (hoursPerWeek > 0 && salary > 0)
         {
-            var hourly = Math.Round(salary / (hoursPerWeek * WeeksPerMonth), 2,
+            var hourly = Math.Round(PeriodHourlyRate(salary, hoursPerWeek), 2,
                 MidpointRounding.AwayFromZero);
             if (txtHourlyRate != null)
                 txtHourlyRate.Text = $"R {hourly:N2}";
@@ -177,7 +178,7 @@ public partial class AddEmployeeWindow : Window
         if (hoursPerWeek > 0 && salary > 0)
         {
             var hourlyRate = Math.Round(
-                salary / (hoursPerWeek * WeeksPerMonth), 2, MidpointRounding.AwayFromZero);
+                PeriodHourlyRate(salary, hoursPerWeek), 2, MidpointRounding.AwayFromZero);
             var applicableNmw = GetApplicableNmwRate(sector);
 
             if (hourlyRate < applicableNmw)
@@ -398,5 +399,7 @@ public partial class AddEmployeeWindow : Window
         combo.SelectedIndex = Math.Clamp(index, 0, combo.Items.Count - 1);
     }
 
-    private const decimal WeeksPerMonth = 4.33333m;
+    /// <summary>Hourly rate of a salary paid at the selected frequency (Employee.HourlyRate).</summary>
+    private decimal PeriodHourlyRate(decimal salary, decimal hoursPerWeek) =>
+        new Employee { BasicSalary = salary, HoursPerWeek = hoursPerWeek, PayFrequency = (PayFrequency)cmbFrequency.SelectedIndex }.HourlyRate;
 }

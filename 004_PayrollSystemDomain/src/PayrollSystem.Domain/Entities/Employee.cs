@@ -56,9 +56,15 @@ public sealed class Employee
     public string? OrdinaryEndTime { get; set; }
     public string? ScheduleNotes { get; set; }
 
+    /// <summary>Basic salary over the hours worked in one pay period (1, 2 or 4.33333 weeks).</summary>
     public decimal HourlyRate =>
         HoursPerWeek > 0
-            ? Math.Round(BasicSalary / (HoursPerWeek * 4.33333m), 4, MidpointRounding.AwayFromZero)
+            ? Math.Round(BasicSalary / (HoursPerWeek * PayFrequency switch
+                {
+                    PayFrequency.Weekly => 1m,
+                    PayFrequency.Fortnightly => 2m,
+                    _ => 4.33333m
+                }), 4, MidpointRounding.AwayFromZero)
             : 0m;
 
     public bool IsTaxable { get; set; } = true;   // false = excluded from PAYE
