@@ -66,7 +66,7 @@ public class PayrollCalculatorTests
     }
 
     [Fact]
-    public void Eti_is_claimed_for_an_eligible_young_employee_in_the_first_year()
+    public void Eti_is_claimed_for_an_eligible_young_employee_in_the_first_year_and_half_in_the_second()
     {
         var employee = Worker(4_000m, "0401015800086");
         employee.IsEtiEligible = true;
@@ -77,6 +77,11 @@ public class PayrollCalculatorTests
         Assert.Equal(1_000m, result.EtiAmount);
         Assert.Contains(result.Lines, l => l.Description == PayrollCalculator.DESC_ETI && l.Amount == 1_000m);
         Assert.Equal(0m, Calculate(employee).EtiAmount);
+
+        // Months 13 to 24: half the maximum, tapering at half the rate above R5 000.
+        employee.StartDate = new DateTime(2024, 11, 1);
+        employee.BasicSalary = 5_500m;
+        Assert.Equal(375m, Calculate(employee, settings: new StatutorySettings { IsActive = true, EtiEnabled = true }).EtiAmount);
     }
 
     [Fact]
@@ -119,5 +124,6 @@ public class PayrollCalculatorTests
         Assert.Equal(18.00m, Calculate(lowPaid).UifEmployee);
         Assert.Equal(0m, Calculate(lowPaid).Paye);
         Assert.Equal(45m, lowPaid.HourlyRate);                  // R1 800 for one 40-hour week
+        Assert.Equal(45m, PayrollCalculator.CalculateHourlyRate(lowPaid));
     }
 }

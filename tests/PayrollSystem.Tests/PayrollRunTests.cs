@@ -187,11 +187,16 @@ public sealed class PayrollRunTests : IDisposable
         var journal = new JournalExportService().BuildPayrollJournal(JournalExportFormat.Generic, company, _january.EndDate, "2026-01",
             totals.Gross, totals.Paye, totals.UifEmp, totals.UifEr, totals.Sdl, totals.Net);
         var entries = journal.FileContent.Trim().Split(Environment.NewLine).Skip(1).Select(r => r.Split(',')).ToList();
-        decimal Amount(string account, int column) => decimal.Parse(entries.Single(e => e[1] == account)[column], System.Globalization.CultureInfo.InvariantCulture);
+        decimal Amount(string account, int column, string description = "") => decimal.Parse(
+            entries.Single(e => e[1] == account && e[2].StartsWith(description))[column], System.Globalization.CultureInfo.InvariantCulture);
         Assert.Equal(run.Items.Sum(i => i.GrossPay), Amount("6100", 3));
         Assert.Equal(totals.Paye, Amount("2201", 4));
         Assert.Equal(totals.UifEmp + totals.UifEr, Amount("2202", 4));
-        Assert.Equal(run.Items.Sum(i => i.NetPay), Amount("1100", 4));
+        Assert.Equal(run.Items.Sum(i => i.NetPay), Amount("1100", 4, "Net salaries"));
+        // The loan instalment and unpaid leave are credited too, so the journal balances.
+        Assert.Equal(1_000m + 1_845.86m, Amount("1100", 4, "Other deductions"));
+        Assert.Equal(entries.Sum(e => decimal.Parse(e[3], System.Globalization.CultureInfo.InvariantCulture)),
+            entries.Sum(e => decimal.Parse(e[4], System.Globalization.CultureInfo.InvariantCulture)));
     }
 
     [Fact]

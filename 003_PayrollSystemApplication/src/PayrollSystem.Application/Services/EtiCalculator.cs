@@ -68,7 +68,8 @@ public sealed class EtiCalculator
         else
         {
             var excess = Round(monthlyRemuneration - MidBandEnd);
-            eti = Round(maxEti - excess * TaperRate);
+            // The second twelve months taper at half the rate, as their maximum is half
+            eti = Round(maxEti - excess * (isFirstTwelve ? TaperRate : TaperRate / 2));
             if (eti < 0)
             {
                 eti = 0;

@@ -75,7 +75,8 @@ public static class Irp5SourceCodeResolver
         var prefixMatch = earningTypes
             .Where(e => e.IsOvertime)
             .OrderByDescending(e => e.Description.Length)
-            .FirstOrDefault(e => description.StartsWith(e.Description, StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(e => description.StartsWith(e.Description, StringComparison.OrdinalIgnoreCase)
+                || e.Description.StartsWith(description, StringComparison.OrdinalIgnoreCase));
 
         if (prefixMatch != null)
         {

@@ -112,6 +112,8 @@ public sealed class JournalExportService
         AddLine(company.JournalUifAccount, "UIF payable", 0, uifEmp + uifEr);
         AddLine(company.JournalSdlAccount, "SDL payable", 0, sdl);
         AddLine(company.JournalBankAccount, "Net salaries — bank", 0, netPay);
+        // Other deductions (pension, medical aid, loans, unpaid leave) withheld from gross: what gross less PAYE, UIF and net leaves
+        AddLine(company.JournalBankAccount, "Other deductions — bank", 0, gross - paye - uifEmp - netPay);
 
         return entries;
     }

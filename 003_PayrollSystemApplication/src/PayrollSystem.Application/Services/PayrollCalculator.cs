@@ -206,7 +206,7 @@ namespace PayrollSystem.Application.Services
             if (employee.HoursPerWeek <= 0)
                 return 0m;
 
-            return Round(employee.BasicSalary / (employee.HoursPerWeek * WeeksPerMonth));
+            return Round(ConvertToMonthlyEquivalent(employee.BasicSalary, employee.PayFrequency) / (employee.HoursPerWeek * WeeksPerMonth));
         }
 
         /// <summary>

@@ -172,7 +172,7 @@ public sealed class PayrollValidationService
             Add(issues, "Employee Bank", emp, name, ValidationSeverity.Warning, "EMP_BANK_NAME", "Bank name not recorded.",
                 "Optional but recommended — helps reconcile payment files.");
 
-        return true;
+        return BankAccountDigits.IsMatch(acc);
     }
 
     private static void ValidateEmployeeSarsAndPayroll(Employee emp, string name, StatutorySettings? statutory, List<PayrollValidationIssueDto> issues)
