@@ -117,6 +117,21 @@ public sealed class PayrollRunTests : IDisposable
     }
 
     [Fact]
+    public void Unpaid_leave_running_past_the_period_end_is_deducted_in_each_period()
+    {
+        var leave = new LeaveService(_test.Db);
+        var request = leave.CreateRequest(_withOvertime.Id, LeaveTypeId("UNPAID"), new DateTime(2026, 1, 30), new DateTime(2026, 2, 2), "", "admin");
+        leave.ApproveRequest(request.Id, "admin");
+        decimal Unpaid(PayrollRun run) =>
+            LinesOf(run, _withOvertime).Where(l => l.Description == PayrollRunProcessor.UnpaidLeaveDescription).Sum(l => l.Amount);
+
+        Assert.Equal(399.63m, Unpaid(Run(_january)));       // Friday 30 January: R8 660 / 21.67
+        Assert.Equal(399.63m, Unpaid(Run(_february)));      // Monday 2 February
+        Assert.Equal(399.63m, Unpaid(Run(_february)));      // a rerun posts the same day again
+        Assert.True(_test.NewContext().LeaveRequests.Single(r => r.Id == request.Id).IsPostedToPayroll);
+    }
+
+    [Fact]
     public void A_run_pays_only_the_employees_employed_in_the_period()
     {
         var newHire = _test.AddEmployee("E003", 6_000m, e => e.StartDate = new DateTime(2026, 2, 15));
@@ -202,16 +217,23 @@ public sealed class PayrollRunTests : IDisposable
     [Fact]
     public void Emp501_takes_the_eti_credit_off_the_month_as_emp201_does()
     {
-        var item = new PayrollRunItem { Id = Guid.NewGuid(), EmployeeId = _withLoan.Id, GrossPay = 4_000m, NetPay = 3_460m };
-        item.Lines.AddRange([
-            new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_PAYE, Amount = 500m, IsDeduction = true },
-            new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_UIF_EMPLOYEE, Amount = 40m, IsDeduction = true },
-            new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_UIF_EMPLOYER, Amount = 40m, IsEmployerContribution = true },
-            new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_ETI, Amount = 300m, IsEmployerContribution = true }]);
-        _test.Db.PayrollRuns.Add(new PayrollRun { Id = Guid.NewGuid(), PayPeriodId = _february.Id, Items = [item] });
+        void AddRun(PayPeriod period, decimal paye)
+        {
+            var item = new PayrollRunItem { Id = Guid.NewGuid(), EmployeeId = _withLoan.Id, GrossPay = 4_000m, NetPay = 3_960m - paye };
+            item.Lines.AddRange([
+                new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_PAYE, Amount = paye, IsDeduction = true },
+                new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_UIF_EMPLOYEE, Amount = 40m, IsDeduction = true },
+                new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_UIF_EMPLOYER, Amount = 40m, IsEmployerContribution = true },
+                new() { Id = Guid.NewGuid(), Description = PayrollCalculator.DESC_ETI, Amount = 300m, IsEmployerContribution = true }]);
+            _test.Db.PayrollRuns.Add(new PayrollRun { Id = Guid.NewGuid(), PayPeriodId = period.Id, Items = [item] });
+        }
+        AddRun(_february, 500m);
+        AddRun(_january, 100m);
         _test.Db.SaveChanges();
 
-        var february = new Emp501ReportService(_test.Db).BuildReport(2026).Lines.Single(l => l.Period == "2026-02");
-        Assert.Equal(500m - 300m + 40m + 40m, february.Emp201Total);
+        var report = new Emp501ReportService(_test.Db).BuildReport(2026);
+        Assert.Equal(500m - 300m + 40m + 40m, report.Lines.Single(l => l.Period == "2026-02").Emp201Total);
+        // A credit larger than PAYE takes PAYE to nil; UIF is still paid.
+        Assert.Equal(40m + 40m, report.Lines.Single(l => l.Period == "2026-01").Emp201Total);
     }
 }

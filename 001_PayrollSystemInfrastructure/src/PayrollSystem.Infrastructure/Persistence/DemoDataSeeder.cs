@@ -20,7 +20,7 @@ public static class DemoDataSeeder
 
         SeedHousehold(db);
         var workers = SeedWorkers(db);
-        SeedPayPeriods(db);
+        SeedPayPeriods(db, today ?? DateTime.Today);
         SeedPublicHolidays2026(db);
         SeedLeaveBalances(db, workers, today ?? DateTime.Today);
         db.SaveChanges();
@@ -230,12 +230,11 @@ public static class DemoDataSeeder
         return new[] { thandi, sipho, nomsa, leo };
     }
 
-    private static void SeedPayPeriods(PayrollDbContext db)
+    private static void SeedPayPeriods(PayrollDbContext db, DateTime today)
     {
         if (db.PayPeriods.Any())
             return;
 
-        var today = DateTime.Today;
         for (var i = -1; i <= 0; i++)
         {
             var anchor = today.AddMonths(i);
@@ -258,9 +257,6 @@ public static class DemoDataSeeder
 
     private static void SeedPublicHolidays2026(PayrollDbContext db)
     {
-        if (db.PublicHolidays.Any(h => h.TaxYear == 2025 || h.Date.Year == 2026))
-            return;
-
         var holidays = new[]
         {
             (new DateTime(2026, 1, 1), "New Year's Day", true),
@@ -280,6 +276,10 @@ public static class DemoDataSeeder
 
         foreach (var (date, name, isFixed) in holidays)
         {
+            // Skip a date already stored (e.g. 1 January 2026 with the 2025 tax year's holidays)
+            if (db.PublicHolidays.Any(h => h.Date == date))
+                continue;
+
             db.PublicHolidays.Add(new PublicHoliday
             {
                 Id = Guid.NewGuid(),
@@ -311,6 +311,10 @@ public static class DemoDataSeeder
                 cycleStart = cycleStart.AddYears(1);
 
             var cycleEnd = cycleStart.AddYears(1).AddDays(-1);
+            // Sick leave runs in three-year cycles from the start date (BCEA s.22)
+            var sickCycleStart = w.StartDate.Date;
+            while (sickCycleStart.AddYears(3) <= today)
+                sickCycleStart = sickCycleStart.AddYears(3);
             // Same key as LeaveService: the cycle that began at the last work anniversary
             var leaveYear = Math.Max(1, cycleStart.Year - w.StartDate.Year + 1);
 
@@ -339,8 +343,8 @@ public static class DemoDataSeeder
                 EmployeeId = w.Id,
                 LeaveTypeId = sick.Id,
                 LeaveYear = leaveYear,
-                CycleStartDate = cycleStart,
-                CycleEndDate = cycleStart.AddYears(3).AddDays(-1),
+                CycleStartDate = sickCycleStart,
+                CycleEndDate = sickCycleStart.AddYears(3).AddDays(-1),
                 OpeningBalance = 30m,
                 AccruedDays = 0m,
                 TakenDays = 0m,

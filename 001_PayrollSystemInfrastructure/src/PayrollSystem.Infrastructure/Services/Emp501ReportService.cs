@@ -59,8 +59,8 @@ public sealed class Emp501ReportService
             var sdl = Sum("SDL - Employer");
             var eti = Sum("ETI - Employer Credit");
             var uifTotal = uifEmp + uifEr;
-            // ETI credit reduces PAYE remitted, as on the EMP201 report
-            var emp201 = Math.Max(0, paye - eti + uifEmp + uifEr + sdl);
+            // ETI credit reduces PAYE remitted (not UIF or SDL), as on the EMP201 report
+            var emp201 = Math.Max(0, paye - eti) + uifEmp + uifEr + sdl;
 
             monthlyLines.Add(new Emp501MonthlyLineDto
             {

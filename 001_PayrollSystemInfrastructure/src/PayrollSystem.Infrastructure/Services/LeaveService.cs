@@ -237,6 +237,19 @@ public sealed class LeaveService
                 $"Cannot approve a request with status '{request.Status}'.");
         }
 
+        // Other requests approved since this one was made may have used the balance
+        LeaveType leaveType = _db.LeaveTypes.First(lt => lt.Id == request.LeaveTypeId);
+        if (leaveType.IsPaid && leaveType.AccruedMonthly)
+        {
+            decimal available = GetAvailableBalance(request.EmployeeId, request.LeaveTypeId, request.FromDate);
+            if (request.WorkingDays > available)
+            {
+                throw new InvalidOperationException(
+                    $"Insufficient leave balance. " +
+                    $"Available: {available:N1} days, Requested: {request.WorkingDays:N1} days.");
+            }
+        }
+
         request.Status = "Approved";
         request.ApprovedByUsername = approvedByUsername;
         request.ApprovedUtc = DateTime.UtcNow;
@@ -294,7 +307,8 @@ public sealed class LeaveService
             throw new InvalidOperationException("Request is already cancelled.");
         }
 
-        if (request.IsPostedToPayroll)
+        // A request that runs past a period end has its first days posted (PayrollRunId) before it is fully posted
+        if (request.IsPostedToPayroll || request.PayrollRunId != null)
         {
             throw new InvalidOperationException(
                 "Cannot cancel leave that has already been posted to payroll.");
@@ -329,6 +343,8 @@ public sealed class LeaveService
 
     /// <summary>
     /// Posts approved leave requests overlapping the period to a payroll run.
+    /// A request that runs past the period end is posted up to the period end;
+    /// its remaining days are posted with the next period.
     /// For unpaid leave: deducts proportional basic pay from the run.
     /// For all leave: records taken days against balance.
     /// Returns the total unpaid deduction amount in ZAR.
@@ -368,13 +384,17 @@ public sealed class LeaveService
                     && b.LeaveTypeId == request.LeaveTypeId
                     && b.LeaveYear == cycleYear);
 
+            // Working days up to the period end, less those posted with earlier periods
+            decimal days = (request.ToDate <= periodEnd ? request.WorkingDays : CalculateWorkingDays(request.FromDate, periodEnd))
+                + _db.LeaveTransactions.Where(t => t.LeaveRequestId == request.Id).AsEnumerable().Sum(t => t.Days);
+
             decimal unpaidDeduction = 0;
 
             if (!leaveType.IsPaid)
             {
                 // Unpaid leave — deduct daily rate × working days from pay
                 unpaidDeduction = Math.Round(
-                    request.WorkingDays * dailyRate,
+                    days * dailyRate,
                     2,
                     MidpointRounding.AwayFromZero);
 
@@ -384,8 +404,8 @@ public sealed class LeaveService
             if (balance is not null)
             {
                 // Move from pending to taken
-                balance.TakenDays += request.WorkingDays;
-                balance.PendingDays = Math.Max(0, balance.PendingDays - request.WorkingDays);
+                balance.TakenDays += days;
+                balance.PendingDays = Math.Max(0, balance.PendingDays - days);
                 balance.UpdatedUtc = DateTime.UtcNow;
             }
 
@@ -397,14 +417,14 @@ public sealed class LeaveService
                 LeaveRequestId = request.Id,
                 PayrollRunId = payrollRunId,
                 TransactionType = leaveType.IsPaid ? "TakenPaid" : "TakenUnpaid",
-                Days = -request.WorkingDays, // negative = taken
+                Days = -days, // negative = taken
                 RandValue = unpaidDeduction,
                 Notes = $"{leaveType.Description} — {request.FromDate:dd MMM yyyy} to {request.ToDate:dd MMM yyyy}",
                 TransactionDateUtc = DateTime.UtcNow,
                 CreatedByUsername = postedByUsername,
             });
 
-            request.IsPostedToPayroll = true;
+            request.IsPostedToPayroll = request.ToDate <= periodEnd;
             request.PayrollRunId = payrollRunId;
         }
 
@@ -435,8 +455,8 @@ public sealed class LeaveService
 
                 if (balance is not null)
                 {
-                    balance.TakenDays = Math.Max(0, balance.TakenDays - request.WorkingDays);
-                    balance.PendingDays += request.WorkingDays;
+                    balance.TakenDays = Math.Max(0, balance.TakenDays + transaction.Days);
+                    balance.PendingDays -= transaction.Days;
                     balance.UpdatedUtc = DateTime.UtcNow;
                 }
 

@@ -76,7 +76,7 @@ namespace PayrollSystem.Presentation.Views
                     var uifEmp = Sum(lines, "UIF - Employee");
                     var uifEr = Sum(lines, "UIF - Employer");
                     var sdl = Sum(lines, "SDL - Employer");
-                    var emp201Total = paye - eti + uifEmp + uifEr + sdl;
+                    var emp201Total = Math.Max(0, paye - eti) + uifEmp + uifEr + sdl;
                     if (emp201Total < 0) emp201Total = 0;
 
                     return new Emp201ReportRow
