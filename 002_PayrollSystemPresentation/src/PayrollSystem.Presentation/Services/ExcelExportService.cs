@@ -302,7 +302,7 @@ public sealed class ExcelExportService
         bannerR.Style.Fill.BackgroundColor = GreenHeader;
         bannerR.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
-        void SummaryLine(int r, string label, decimal value)
+        void SummaryLine(int r, string label, decimal value, string format = "\"R \"#,##0.00")
         {
             var lCell = ws.Cell(r, 1);
             lCell.Value                    = label;
@@ -311,14 +311,14 @@ public sealed class ExcelExportService
             lCell.Style.Fill.BackgroundColor = LightGreen;
             var vCell = ws.Cell(r, 2);
             vCell.Value                     = (double)value;
-            vCell.Style.NumberFormat.Format  = "\"R \"#,##0.00";
+            vCell.Style.NumberFormat.Format  = format;
             vCell.Style.Font.Bold            = true;
             vCell.Style.Font.FontColor       = XLColor.FromHtml("#006B3C");
             vCell.Style.Fill.BackgroundColor = LightGreen;
             vCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
         }
 
-        SummaryLine(startRow + 1, "Total Employees",           (decimal)rows.Count);
+        SummaryLine(startRow + 1, "Total Employees",           rows.Count, "0");
         SummaryLine(startRow + 2, "Total Gross Remuneration",  rows.Sum(r => r.GrossPay));
         SummaryLine(startRow + 3, "Total PAYE (4102)",         rows.Sum(r => r.Paye));
         SummaryLine(startRow + 4, "Total UIF Employee (4141)", rows.Sum(r => r.UifEmployee));

@@ -119,6 +119,8 @@ namespace PayrollSystem.Presentation.Views
             }
             catch (Exception ex)
             {
+                // The failed user and audit entry must not stay tracked (and be added again on the next Save)
+                _db.ChangeTracker.Clear();
                 TxtStatus.Text = $"Error: {ex.Message}";
                 BtnSave.IsEnabled = true;
             }

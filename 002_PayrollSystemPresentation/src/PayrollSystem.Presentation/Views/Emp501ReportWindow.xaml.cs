@@ -12,6 +12,7 @@ public partial class Emp501ReportWindow : Window
     private readonly Emp501ReportService _service;
     private readonly PayrollDbContext _db;
     private List<Emp501Row> _loadedRows = [];
+    private int _loadedTaxYearEnding;
 
     public Emp501ReportWindow(Emp501ReportService service, PayrollDbContext db)
     {
@@ -51,6 +52,7 @@ public partial class Emp501ReportWindow : Window
             }).ToList();
 
             dgEmp501.ItemsSource = _loadedRows;
+            _loadedTaxYearEnding = taxYearEnding;
 
             txtTotalPaye.Text        = $"R {_loadedRows.Sum(r => r.PayeTotal):N2}";
             txtTotalUifEmp.Text      = $"R {_loadedRows.Sum(r => r.UifEmployeeTotal):N2}";
@@ -81,7 +83,7 @@ public partial class Emp501ReportWindow : Window
         {
             Title = "Export EMP501 PDF",
             Filter = "PDF files (*.pdf)|*.pdf",
-            FileName = $"EMP501_{txtTaxYearEnding.Text}_{DateTime.Today:yyyyMMdd}.pdf"
+            FileName = $"EMP501_{_loadedTaxYearEnding}_{DateTime.Today:yyyyMMdd}.pdf"
         };
         if (dialog.ShowDialog(this) != true) return;
 
@@ -103,7 +105,7 @@ public partial class Emp501ReportWindow : Window
         {
             "EMP501 ANNUAL RECONCILIATION",
             "",
-            "Tax Year Ending : " + txtTaxYearEnding.Text,
+            "Tax Year Ending : " + _loadedTaxYearEnding,
             $"Generated       : {DateTime.Now:yyyy-MM-dd HH:mm}",
             "",
             $"{"Period",-10} {"PAYE",12} {"UIF Emp",12} {"UIF Er",12} {"UIF Total",12} {"SDL",12} {"EMP201 Total",14}",

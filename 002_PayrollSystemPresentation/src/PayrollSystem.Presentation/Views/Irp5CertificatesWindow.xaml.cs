@@ -18,6 +18,7 @@ public partial class Irp5CertificatesWindow : Window
     private readonly PayrollDbContext _db;
     private List<Irp5Row> _certificates = new();
     private List<Irp5CertificateDto> _loadedDtos = new();
+    private int _loadedYear;
 
     public Irp5CertificatesWindow(
         Irp5CertificateService service,
@@ -43,6 +44,7 @@ public partial class Irp5CertificatesWindow : Window
 
         var dtos = _service.BuildCertificates(year);
         _loadedDtos = dtos;
+        _loadedYear = year;
 
         var missingTaxRows = dtos.Where(d => d.HasMissingTaxNumber).ToList();
         var missingTaxNames = missingTaxRows.Select(
@@ -113,7 +115,7 @@ public partial class Irp5CertificatesWindow : Window
                             .Select(x =>
                                 $"  {d.EmployeeNumber} — {x.Description} (deduction)")))
             .Distinct()
-            .Take(25)
+            .Take(26)
             .ToList();
 
         if (unmappedLines.Count > 0)
@@ -123,9 +125,9 @@ public partial class Irp5CertificatesWindow : Window
             unmappedWarning.AppendLine("before eFiling / e@syFile submission.");
             unmappedWarning.AppendLine("(Loans, garnishees, and union fees are not listed — they are not on IRP5.)");
             unmappedWarning.AppendLine();
-            foreach (var line in unmappedLines)
+            foreach (var line in unmappedLines.Take(25))
                 unmappedWarning.AppendLine(line);
-            if (unmappedLines.Count >= 25)
+            if (unmappedLines.Count > 25)
                 unmappedWarning.AppendLine("  … additional lines omitted");
 
             MessageBox.Show(
@@ -164,7 +166,7 @@ public partial class Irp5CertificatesWindow : Window
         {
             Title    = "Export IRP5 Certificate PDF",
             Filter   = "PDF files (*.pdf)|*.pdf",
-            FileName = $"IRP5_{cert.EmployeeNumber}_{txtTaxYear.Text}.pdf",
+            FileName = $"IRP5_{cert.EmployeeNumber}_{_loadedYear}.pdf",
         };
 
         if (dlg.ShowDialog() != true)
@@ -204,7 +206,7 @@ public partial class Irp5CertificatesWindow : Window
         }
 
         var exportService = new EasyFileIrp5ExportService();
-        var taxYearCode = $"{year - 1}/{year}";
+        var taxYearCode = $"{_loadedYear - 1}/{_loadedYear}";
         var result = exportService.BuildCsv(_loadedDtos, taxYearCode);
         if (!result.IsSuccess)
         {
@@ -221,7 +223,19 @@ public partial class Irp5CertificatesWindow : Window
         if (dlg.ShowDialog(this) != true)
             return;
 
-        File.WriteAllText(dlg.FileName, result.FileContent, new UTF8Encoding(false));
+        try
+        {
+            File.WriteAllText(dlg.FileName, result.FileContent, new UTF8Encoding(false));
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                $"Export failed.\n\n{ex.Message}",
+                "e@syFile Export",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+            return;
+        }
 
         var message = result.Message;
         if (result.Warnings.Count > 0)
@@ -265,7 +279,7 @@ public partial class Irp5CertificatesWindow : Window
                 foreach (var ch in Path.GetInvalidFileNameChars())
                     safeName = safeName.Replace(ch, '_');
 
-                var filePath = Path.Combine(folder, $"IRP5_{safeName}_{txtTaxYear.Text}.pdf");
+                var filePath = Path.Combine(folder, $"IRP5_{safeName}_{_loadedYear}.pdf");
                 ExportCertificatePdf(filePath, cert);
                 exported++;
             }

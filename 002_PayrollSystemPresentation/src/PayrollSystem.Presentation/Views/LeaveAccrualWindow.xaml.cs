@@ -91,7 +91,10 @@ public partial class LeaveAccrualWindow : Window
         decimal annualEarned  = Math.Round((decimal)((DateTime.Today - emp.StartDate).TotalDays / 365.25)
                                            * AnnualLeavePerYear, 2, MidpointRounding.AwayFromZero);
         decimal annualTaken   = records.Where(r => r.LeaveType == "Annual Leave").Sum(r => r.Days);
-        decimal sickTaken     = records.Where(r => r.LeaveType == "Sick Leave").Sum(r => r.Days);
+        // Sick leave entitlement runs in three-year cycles from the start date
+        var sickCycleStart = emp.StartDate;
+        while (sickCycleStart.AddYears(3) <= DateTime.Today) sickCycleStart = sickCycleStart.AddYears(3);
+        decimal sickTaken     = records.Where(r => r.LeaveType == "Sick Leave" && r.StartDate >= sickCycleStart).Sum(r => r.Days);
 
         txtAnnualAccrued.Text   = $"{annualEarned:0.00}";
         txtAnnualTaken.Text     = $"{annualTaken:0.00}";

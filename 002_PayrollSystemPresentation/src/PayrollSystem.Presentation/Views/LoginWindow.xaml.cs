@@ -149,6 +149,9 @@ public partial class LoginWindow : Window
 
                 if (!pwChanged)
                 {
+                    // The last login is already saved: keep the change forced at the next login
+                    user.MustChangePassword = true;
+                    _db.SaveChanges();
                     BtnLogin.IsEnabled = true;
                     TxtStatus.Text =
                         "You must change your password "

@@ -606,7 +606,15 @@ public partial class PayrollResultsWindow : Window
             return;
         }
 
-        File.WriteAllText(dialog.FileName, result.FileContent);
+        try
+        {
+            File.WriteAllText(dialog.FileName, result.FileContent);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Export failed.\n\n" + ex.Message, "Bank Export", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
 
         // Monthly leave accrual runs when the EFT file is generated (months already accrued are skipped).
         new Infrastructure.Services.LeaveService(_db).AccrueLeaveForMonth(period.Year, period.Month);
@@ -658,7 +666,16 @@ public partial class PayrollResultsWindow : Window
             return;
         }
 
-        File.WriteAllText(dialog.FileName, result.FileContent);
+        try
+        {
+            File.WriteAllText(dialog.FileName, result.FileContent);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Export failed.\n\n" + ex.Message, "Export Journal", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
         txtStatus.Text = result.Message;
         MessageBox.Show(result.Message, "Export Journal", MessageBoxButton.OK, MessageBoxImage.Information);
     }

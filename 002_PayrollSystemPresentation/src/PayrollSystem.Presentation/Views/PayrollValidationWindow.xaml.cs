@@ -49,7 +49,16 @@ public partial class PayrollValidationWindow : Window
             return;
         }
 
-        File.WriteAllText(dialog.FileName, PayrollValidationService.BuildCsv(_report));
+        try
+        {
+            File.WriteAllText(dialog.FileName, PayrollValidationService.BuildCsv(_report));
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Export failed.\n\n" + ex.Message, "Payroll Validation", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
         MessageBox.Show($"Validation report saved to:\n{dialog.FileName}", "Payroll Validation",
             MessageBoxButton.OK, MessageBoxImage.Information);
     }

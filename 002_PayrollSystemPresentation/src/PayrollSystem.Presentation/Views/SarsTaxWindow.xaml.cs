@@ -107,6 +107,8 @@ namespace PayrollSystem.Presentation.Views
             }
             catch (Exception ex)
             {
+                // A year that failed to save must not stay tracked and fail every later save
+                _db.ChangeTracker.Clear();
                 ShowError("Could not add SARS tax year.", ex);
             }
         }
@@ -168,6 +170,8 @@ namespace PayrollSystem.Presentation.Views
             }
             catch (Exception ex)
             {
+                // A year that failed to save must not stay tracked and fail every later save
+                _db.ChangeTracker.Clear();
                 ShowError("Could not import SARS tax table.", ex);
             }
         }

@@ -27,6 +27,7 @@ public partial class TerminationSummaryWindow : Window
     private int     _noticePeriodWeeks;
     private bool    _qualifiesSeverance;
     private string  _taxNote = string.Empty;
+    private DateTime _terminationDate;
 
     public TerminationSummaryWindow(PayrollDbContext db, LeaveService leaveService)
     {
@@ -87,6 +88,7 @@ public partial class TerminationSummaryWindow : Window
                     termDate, reasonEnum);
 
             _employeeName           = emp.FullName;
+            _terminationDate        = termDate;
             _weeklyRate             = result.WeeklyRate;
             _completedYears         = result.CompletedYears;
             _qualifiesSeverance     = result.QualifiesForSeverance;
@@ -184,7 +186,7 @@ public partial class TerminationSummaryWindow : Window
         AddRow(empTable, "Basic salary",       TxtBasicSalary.Text);
         AddRow(empTable, "Years of service",   TxtYearsOfService.Text);
         AddRow(empTable, "Weekly rate",        TxtWeeklyRate.Text);
-        AddRow(empTable, "Termination date",   DpTerminationDate.SelectedDate?.ToString("dd MMM yyyy") ?? "");
+        AddRow(empTable, "Termination date",   _terminationDate.ToString("dd MMM yyyy"));
         AddRow(empTable, "Reason",             _reasonText);
         doc.Blocks.Add(empTable);
         doc.Blocks.Add(Spacer());

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
@@ -80,12 +81,13 @@ public partial class UserManagementWindow : Window
             return;
         }
 
-        if (MessageBox.Show($"Reset password for '{row.Username}' to the temporary default?\n\nThey will be required to change it on next login.", "Reset Password", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        if (MessageBox.Show($"Reset password for '{row.Username}' to a new temporary password?\n\nThey will be required to change it on next login.", "Reset Password", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 
         var user = _db.PayrollUsers.FirstOrDefault(u => u.Id == row.Id);
         if (user == null) return;
 
-        user.PasswordHash = PayrollPasswordHasher.Hash("Admin@123");
+        var temporaryPassword = RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789", 10);
+        user.PasswordHash = PayrollPasswordHasher.Hash(temporaryPassword);
         user.MustChangePassword = true;
         user.LoginCount = 0;
         _db.SaveChanges();
@@ -93,6 +95,7 @@ public partial class UserManagementWindow : Window
         AuditTrailWindow.Log(_db, "Security", "Reset Password", _currentUsername, $"Password reset for user '{row.Username}'");
         LoadUsers();
         TxtStatus.Text = $"Password reset for '{row.Username}'.";
+        MessageBox.Show($"Temporary password for '{row.Username}':\n\n{temporaryPassword}\n\nGive it to the user; they must change it at the next login.", "Reset Password", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     private void BtnToggleActive_Click(object sender, RoutedEventArgs e)
