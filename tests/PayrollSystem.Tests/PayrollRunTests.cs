@@ -128,6 +128,7 @@ public sealed class PayrollRunTests : IDisposable
         Assert.Equal(399.63m, Unpaid(Run(_january)));       // Friday 30 January: R8 660 / 21.67
         Assert.Equal(399.63m, Unpaid(Run(_february)));      // Monday 2 February
         Assert.Equal(399.63m, Unpaid(Run(_february)));      // a rerun posts the same day again
+        Assert.Equal(399.63m, Unpaid(Run(_january)));       // and so does a rerun of the earlier period
         Assert.True(_test.NewContext().LeaveRequests.Single(r => r.Id == request.Id).IsPostedToPayroll);
     }
 

@@ -384,9 +384,12 @@ public sealed class LeaveService
                     && b.LeaveTypeId == request.LeaveTypeId
                     && b.LeaveYear == cycleYear);
 
-            // Working days up to the period end, less those posted with earlier periods
-            decimal days = (request.ToDate <= periodEnd ? request.WorkingDays : CalculateWorkingDays(request.FromDate, periodEnd))
-                + _db.LeaveTransactions.Where(t => t.LeaveRequestId == request.Id).AsEnumerable().Sum(t => t.Days);
+            // Working days in this period, and the days before it not yet posted (approved after that run)
+            decimal postedDays = -_db.LeaveTransactions.Where(t => t.LeaveRequestId == request.Id).AsEnumerable().Sum(t => t.Days);
+            decimal days = CalculateWorkingDays(
+                    request.FromDate < periodStart ? periodStart : request.FromDate,
+                    request.ToDate > periodEnd ? periodEnd : request.ToDate)
+                + Math.Max(0, CalculateWorkingDays(request.FromDate, periodStart.AddDays(-1)) - postedDays);
 
             decimal unpaidDeduction = 0;
 
@@ -424,7 +427,7 @@ public sealed class LeaveService
                 CreatedByUsername = postedByUsername,
             });
 
-            request.IsPostedToPayroll = request.ToDate <= periodEnd;
+            request.IsPostedToPayroll = postedDays + days >= request.WorkingDays;
             request.PayrollRunId = payrollRunId;
         }
 
