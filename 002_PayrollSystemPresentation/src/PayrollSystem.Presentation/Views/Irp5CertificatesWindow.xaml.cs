@@ -199,7 +199,7 @@ public partial class Irp5CertificatesWindow : Window
             return;
         }
 
-        if (!int.TryParse(txtTaxYear.Text, out var year))
+        if (!int.TryParse(txtTaxYear.Text, out _))
         {
             ShowWarn("Enter a valid tax year.");
             return;
