@@ -1,5 +1,3 @@
-using PayrollSystem.Domain.Entities;
-
 namespace PayrollSystem.Application.Services;
 
 public enum JournalExportFormat
