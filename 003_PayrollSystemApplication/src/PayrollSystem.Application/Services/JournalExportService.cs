@@ -61,14 +61,13 @@ public sealed class JournalExportService
             _ => BuildGenericCsv(entries)
         };
 
-        var extension = format == JournalExportFormat.Xero ? "csv" : "csv";
         var label = format == JournalExportFormat.Sage ? "Journal_Sage"
             : format == JournalExportFormat.Xero ? "Journal_Xero"
             : "Journal_Payroll";
 
         return JournalExportResult.Ok(
             content,
-            $"{label}_{periodLabel.Replace("/", "-")}.{extension}",
+            $"{label}_{periodLabel.Replace("/", "-")}.csv",
             $"Payroll journal for {periodLabel} — {entries.Count} line(s).");
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using PayrollSystem.Domain.Entities;
 using PayrollSystem.Domain.Entities.Tax;
+using PayrollSystem.Domain.Enums;
 using PayrollSystem.Domain.Models;
 
 namespace PayrollSystem.Application.Services
@@ -178,11 +179,11 @@ namespace PayrollSystem.Application.Services
             return Round(total);
         }
 
-        private static decimal ConvertToMonthlyEquivalent(decimal amount, PayrollSystem.Domain.Enums.PayFrequency frequency) =>
+        private static decimal ConvertToMonthlyEquivalent(decimal amount, PayFrequency frequency) =>
             frequency switch
             {
-                PayrollSystem.Domain.Enums.PayFrequency.Weekly      => Round(amount * 52m / 12m),
-                PayrollSystem.Domain.Enums.PayFrequency.Fortnightly => Round(amount * 26m / 12m),
+                PayFrequency.Weekly      => Round(amount * 52m / 12m),
+                PayFrequency.Fortnightly => Round(amount * 26m / 12m),
                 _                        => amount
             };
 

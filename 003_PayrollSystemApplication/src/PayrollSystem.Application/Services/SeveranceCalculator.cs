@@ -63,7 +63,7 @@ public sealed class SeveranceCalculator
             return 1;
         }
 
-        var months = (double)(endDate.Year - startDate.Year) * 12
+        var months = (endDate.Year - startDate.Year) * 12
                      + (endDate.Month - startDate.Month)
                      + (endDate.Day >= startDate.Day ? 0 : -1);
 

@@ -57,8 +57,8 @@ public sealed class Irp5CertificateDto
     public decimal DeductionsTotal => Deductions.Sum(x => x.Amount);
 
     public bool HasUnmappedSourceCodes => Irp5SourceCodeResolver.HasUnmappedReportableLines(
-        Earnings.Select(x => ((string?)x.Description, x.SourceCode, x.Amount, true))
-            .Concat(Deductions.Select(x => ((string?)x.Description, x.SourceCode, x.Amount, false))));
+        Earnings.Select(x => (x.Description, x.SourceCode, x.Amount, true))
+            .Concat(Deductions.Select(x => (x.Description, x.SourceCode, x.Amount, false))));
 }
 
 public sealed class Irp5AmountLineDto
