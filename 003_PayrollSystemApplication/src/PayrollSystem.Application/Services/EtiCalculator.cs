@@ -94,7 +94,7 @@ public sealed class EtiCalculator
             return -1;
         }
 
-        var century = yy <= MaxAge ? 2000 : 1900;
+        var century = yy <= 29 ? 2000 : 1900;
         var year = century + yy;
 
         try

@@ -139,7 +139,7 @@ namespace PayrollSystem.Application.Services
                 if (taxableIncomeAfterRf < 0m)
                     taxableIncomeAfterRf = 0m;
 
-                paye = CalculateMonthlyPaye(taxableIncomeAfterRf, taxYear, employee, annualisationFactor);
+                paye = CalculatePeriodPaye(taxableIncomeAfterRf, taxYear, employee, annualisationFactor);
 
                 if (employee.HasMedicalAid && medicalTaxCredit is not null)
                 {
@@ -302,7 +302,7 @@ namespace PayrollSystem.Application.Services
         /// <summary>
         /// SARS annual PAYE method. Returns the annual tax for one pay period (divided by 12, 26 or 52).
         /// </summary>
-        private static decimal CalculateMonthlyPaye(
+        private static decimal CalculatePeriodPaye(
             decimal              annualTaxableIncome,
             SarsTaxYear          taxYear,
             Employee             employee,
