@@ -129,10 +129,10 @@ public sealed class JournalExportService
                              string.Equals(l.Description, description, StringComparison.OrdinalIgnoreCase))
                 .Sum(l => l.Amount);
 
-        var paye = SumLine("PAYE");
-        var uifEmp = SumLine("UIF - Employee");
-        var uifEr = SumLine("UIF - Employer");
-        var sdl = SumLine("SDL - Employer");
+        var paye = SumLine(PayrollCalculator.DESC_PAYE);
+        var uifEmp = SumLine(PayrollCalculator.DESC_UIF_EMPLOYEE);
+        var uifEr = SumLine(PayrollCalculator.DESC_UIF_EMPLOYER);
+        var sdl = SumLine(PayrollCalculator.DESC_SDL_EMPLOYER);
 
         return (gross, paye, uifEmp, uifEr, sdl, net);
     }
