@@ -144,12 +144,12 @@ public sealed class LeaveService
             _ = _db.EmployeeLeaveBalances.Add(balance);
         }
 
-        decimal dailyAccrual = Math.Round(
+        decimal monthlyAccrual = Math.Round(
             leaveType.AnnualEntitlementDays / 12m,
             4,
             MidpointRounding.AwayFromZero);
 
-        balance.AccruedDays += dailyAccrual;
+        balance.AccruedDays += monthlyAccrual;
         balance.UpdatedUtc = DateTime.UtcNow;
 
         _ = _db.LeaveTransactions.Add(new LeaveTransaction
@@ -158,7 +158,7 @@ public sealed class LeaveService
             EmployeeId = employee.Id,
             LeaveTypeId = leaveType.Id,
             TransactionType = "Accrual",
-            Days = dailyAccrual,
+            Days = monthlyAccrual,
             RandValue = 0,
             Notes = accrualNote,
             TransactionDateUtc = DateTime.UtcNow,
@@ -188,10 +188,10 @@ public sealed class LeaveService
             throw new InvalidOperationException("The selected date range contains no working days.");
         }
 
-        LeaveType LeaveType = _db.LeaveTypes.FirstOrDefault(lt => lt.Id == leaveTypeId)
+        LeaveType leaveType = _db.LeaveTypes.FirstOrDefault(lt => lt.Id == leaveTypeId)
             ?? throw new InvalidOperationException("Leave type not found.");
 
-        if (LeaveType.IsPaid && LeaveType.AccruedMonthly)
+        if (leaveType.IsPaid && leaveType.AccruedMonthly)
         {
             decimal available = GetAvailableBalance(employeeId, leaveTypeId, fromDate);
             if (workingDays > available)
@@ -212,7 +212,7 @@ public sealed class LeaveService
             WorkingDays = workingDays,
             Reason = reason,
             Status = "Pending",
-            RequiresUifClaim = LeaveType.IsUifBenefit,
+            RequiresUifClaim = leaveType.IsUifBenefit,
             CreatedUtc = DateTime.UtcNow,
             CreatedByUsername = createdByUsername,
         };
