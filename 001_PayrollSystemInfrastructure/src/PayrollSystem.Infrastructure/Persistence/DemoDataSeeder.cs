@@ -306,7 +306,7 @@ public static class DemoDataSeeder
         var now = DateTime.UtcNow;
         foreach (var w in workers)
         {
-            var cycleStart = new DateTime(w.StartDate.Year, w.StartDate.Month, w.StartDate.Day);
+            var cycleStart = w.StartDate.Date;
             while (cycleStart.AddYears(1) <= today)
                 cycleStart = cycleStart.AddYears(1);
 

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using PayrollSystem.Application.Dtos.Reports;
+using PayrollSystem.Application.Services;
 using PayrollSystem.Domain.Entities;
 using PayrollSystem.Infrastructure.Persistence;
 
@@ -21,7 +22,7 @@ public sealed class Emp501ReportService
     {
         var start = taxYearEnding - 1;
         var startDate = new DateTime(start, 3, 1);
-        var endDate = new DateTime(taxYearEnding, 2, DateTime.DaysInMonth(taxYearEnding, 2), 0, 0, 0, DateTimeKind.Unspecified);
+        var endDate = new DateTime(taxYearEnding, 2, DateTime.DaysInMonth(taxYearEnding, 2));
 
         var periods = _db.PayPeriods
             .AsNoTracking()
@@ -53,11 +54,11 @@ public sealed class Emp501ReportService
 
             decimal Sum(string desc) => SumByDesc(periodLines, desc);
 
-            var paye = Sum("PAYE");
-            var uifEmp = Sum("UIF - Employee");
-            var uifEr = Sum("UIF - Employer");
-            var sdl = Sum("SDL - Employer");
-            var eti = Sum("ETI - Employer Credit");
+            var paye = Sum(PayrollCalculator.DESC_PAYE);
+            var uifEmp = Sum(PayrollCalculator.DESC_UIF_EMPLOYEE);
+            var uifEr = Sum(PayrollCalculator.DESC_UIF_EMPLOYER);
+            var sdl = Sum(PayrollCalculator.DESC_SDL_EMPLOYER);
+            var eti = Sum(PayrollCalculator.DESC_ETI);
             var uifTotal = uifEmp + uifEr;
             // ETI credit reduces PAYE remitted (not UIF or SDL), as on the EMP201 report
             var emp201 = Math.Max(0, paye - eti) + uifEmp + uifEr + sdl;

@@ -19,7 +19,7 @@ public sealed class Irp5CertificateService
     {
         var taxYearStartYear = taxYearEnding - 1;
         var taxYearStartDate = new DateTime(taxYearStartYear, 3, 1);
-        var taxYearEndDate = new DateTime(taxYearEnding, 2, DateTime.DaysInMonth(taxYearEnding, 2), 0, 0, 0, DateTimeKind.Unspecified);
+        var taxYearEndDate = new DateTime(taxYearEnding, 2, DateTime.DaysInMonth(taxYearEnding, 2));
 
         var settings = _db.CompanySettings
             .AsNoTracking()
@@ -71,10 +71,10 @@ public sealed class Irp5CertificateService
 
             decimal Sum(string desc) => SumByDesc(employeeLines, desc);
 
-            var payeTotal = Sum("PAYE");
-            var uifEmp = Sum("UIF - Employee");
-            var uifEr = Sum("UIF - Employer");
-            var sdlTotal = Sum("SDL - Employer");
+            var payeTotal = Sum(PayrollCalculator.DESC_PAYE);
+            var uifEmp = Sum(PayrollCalculator.DESC_UIF_EMPLOYEE);
+            var uifEr = Sum(PayrollCalculator.DESC_UIF_EMPLOYER);
+            var sdlTotal = Sum(PayrollCalculator.DESC_SDL_EMPLOYER);
 
             var earningTotals = employeeLines
                 .Where(l => l.IsEarning)
