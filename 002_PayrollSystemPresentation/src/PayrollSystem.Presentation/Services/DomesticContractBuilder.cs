@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using PayrollSystem.Domain.Entities;
+using PayrollSystem.Domain.Enums;
 
 namespace PayrollSystem.Presentation.Services;
 
@@ -80,22 +81,22 @@ public static class DomesticContractBuilder
         household ??= CreateBlankHousehold();
         worker ??= CreateBlankWorker(kind);
         var lines = BuildContentLines(kind, household, worker, workAddress, blankTemplate);
-        var lines2 = new List<string>();
+        var pdfLines = new List<string>();
         foreach (var line in lines)
         {
             if (line.StartsWith("# ", StringComparison.Ordinal))
-                lines2.Add(line[2..].ToUpperInvariant());
+                pdfLines.Add(line[2..].ToUpperInvariant());
             else if (line.StartsWith("## ", StringComparison.Ordinal))
-                lines2.Add(line[3..]);
+                pdfLines.Add(line[3..]);
             else if (line.StartsWith("### ", StringComparison.Ordinal))
-                lines2.Add("--- " + line[4..] + " ---");
+                pdfLines.Add("--- " + line[4..] + " ---");
             else if (line.StartsWith("~~", StringComparison.Ordinal))
-                lines2.Add(line[2..]);
+                pdfLines.Add(line[2..]);
             else
-                lines2.Add(line);
+                pdfLines.Add(line);
         }
 
-        return lines2;
+        return pdfLines;
     }
 
     public static void WriteBlankPdf(string filePath, DomesticContractKind kind) =>
@@ -298,10 +299,10 @@ public static class DomesticContractBuilder
         }
     }
 
-    private static string DescribeFrequency(PayrollSystem.Domain.Enums.PayFrequency frequency) => frequency switch
+    private static string DescribeFrequency(PayFrequency frequency) => frequency switch
     {
-        PayrollSystem.Domain.Enums.PayFrequency.Weekly => "week",
-        PayrollSystem.Domain.Enums.PayFrequency.Fortnightly => "fortnight",
+        PayFrequency.Weekly => "week",
+        PayFrequency.Fortnightly => "fortnight",
         _ => "month"
     };
 

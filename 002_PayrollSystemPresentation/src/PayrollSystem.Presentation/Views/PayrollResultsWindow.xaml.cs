@@ -375,7 +375,7 @@ public partial class PayrollResultsWindow : Window
         }
 
         var companyName = settings?.CompanyName ?? "Your Company";
-        var etimaPrefix = settings?.PAYEReferenceNumber != null
+        var payeReferenceLine = settings?.PAYEReferenceNumber != null
             ? "PAYE Ref: " + settings.PAYEReferenceNumber
             : string.Empty;
 
@@ -412,7 +412,7 @@ public partial class PayrollResultsWindow : Window
                 var pdfLines = new List<string>
                 {
                     companyName,
-                    etimaPrefix,
+                    payeReferenceLine,
                     "",
                     "PAYSLIP",
                     "",

@@ -158,7 +158,7 @@ public partial class TerminationSummaryWindow : Window
             FontSize      = 11
         };
 
-        var grayColor  = new SolidColorBrush(Color.FromRgb(30, 58, 95));
+        var navyColor  = new SolidColorBrush(Color.FromRgb(30, 58, 95));
         var greenColor = new SolidColorBrush(Color.FromRgb(0, 107, 60));
 
         // ── Title ─────────────────────────────────────────────────────────────
@@ -166,7 +166,7 @@ public partial class TerminationSummaryWindow : Window
         {
             FontSize   = 18,
             FontWeight = FontWeights.Bold,
-            Foreground = grayColor
+            Foreground = navyColor
         })
         { TextAlignment = TextAlignment.Center });
 
@@ -180,7 +180,7 @@ public partial class TerminationSummaryWindow : Window
         doc.Blocks.Add(Spacer());
 
         // ── Employee details ─────────────────────────────────────────────────
-        doc.Blocks.Add(SectionHeader("Employee Details", grayColor));
+        doc.Blocks.Add(SectionHeader("Employee Details", navyColor));
         var empTable = NewTable(240);
         AddRow(empTable, "Employee",           _employeeName);
         AddRow(empTable, "Basic salary",       TxtBasicSalary.Text);
@@ -192,7 +192,7 @@ public partial class TerminationSummaryWindow : Window
         doc.Blocks.Add(Spacer());
 
         // ── Leave Pay ─────────────────────────────────────────────────────────
-        doc.Blocks.Add(SectionHeader("Leave Pay on Termination — BCEA s.40", grayColor));
+        doc.Blocks.Add(SectionHeader("Leave Pay on Termination — BCEA s.40", navyColor));
         var leaveTable = NewTable(240);
         AddRow(leaveTable, "Outstanding annual leave",  $"{_outstandingDays:N1} days");
         AddRow(leaveTable, "LEAVE PAY OWING",           $"R {_leavePayOwing:N2}", bold: true, valueColor: greenColor);
@@ -201,7 +201,7 @@ public partial class TerminationSummaryWindow : Window
         doc.Blocks.Add(Spacer());
 
         // ── Severance Pay ─────────────────────────────────────────────────────
-        doc.Blocks.Add(SectionHeader("Severance Pay — BCEA s.41", grayColor));
+        doc.Blocks.Add(SectionHeader("Severance Pay — BCEA s.41", navyColor));
         var sevTable = NewTable(240);
         AddRow(sevTable, "Qualifies for severance",  _qualifiesSeverance ? "YES" : "NO — reason does not qualify");
         AddRow(sevTable, "Completed years",          $"{_completedYears} year{(_completedYears != 1 ? "s" : string.Empty)} (fractions not counted)");
@@ -213,7 +213,7 @@ public partial class TerminationSummaryWindow : Window
         doc.Blocks.Add(Spacer());
 
         // ── Notice Pay ────────────────────────────────────────────────────────
-        doc.Blocks.Add(SectionHeader("Notice Pay — BCEA s.37", grayColor));
+        doc.Blocks.Add(SectionHeader("Notice Pay — BCEA s.37", navyColor));
         var noticeTable = NewTable(240);
         AddRow(noticeTable, "Notice period (BCEA minimum)", $"{_noticePeriodWeeks} week{(_noticePeriodWeeks != 1 ? "s" : string.Empty)}");
         AddRow(noticeTable, "NOTICE PAY",                   $"R {_noticePay:N2}", bold: true, valueColor: greenColor);
@@ -223,7 +223,7 @@ public partial class TerminationSummaryWindow : Window
 
         // ── Total ─────────────────────────────────────────────────────────────
         decimal total = _leavePayOwing + _severancePay + _noticePay;
-        doc.Blocks.Add(SectionHeader("Total Final Payment", grayColor));
+        doc.Blocks.Add(SectionHeader("Total Final Payment", navyColor));
         var totalTable = NewTable(240);
         AddRow(totalTable, "Leave pay",      $"R {_leavePayOwing:N2}");
         AddRow(totalTable, "Severance pay",  $"R {_severancePay:N2}");
