@@ -210,7 +210,7 @@ public sealed class ExcelExportService
         // Row 3 — generated date
         var dateRange = ws.Range(3, 1, 3, columnCount);
         dateRange.Merge();
-        dateRange.Value = $"Generated: {DateTime.Now:yyyy-MM-dd HH:mm}   " + "Silica Payroll";
+        dateRange.Value = $"Generated: {DateTime.Now:yyyy-MM-dd HH:mm}   {AppInfo.ProductName}";
         dateRange.Style.Font.FontSize  = 9;
         dateRange.Style.Font.FontColor = XLColor.FromHtml("#666666");
         dateRange.Style.Fill.BackgroundColor = LightGreen;
@@ -228,7 +228,7 @@ public sealed class ExcelExportService
             var cell = ws.Cell(row, i + 1);
             cell.Value = headers[i];
             cell.Style.Font.Bold      = true;
-            cell.Style.Font.FontColor = XLColor.FromHtml("#FFD700");
+            cell.Style.Font.FontColor = GoldAccent;
             cell.Style.Fill.BackgroundColor = GreenHeader;
             cell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             cell.Style.Border.BottomBorder       = XLBorderStyleValues.Medium;
@@ -313,7 +313,7 @@ public sealed class ExcelExportService
             vCell.Value                     = (double)value;
             vCell.Style.NumberFormat.Format  = format;
             vCell.Style.Font.Bold            = true;
-            vCell.Style.Font.FontColor       = XLColor.FromHtml("#006B3C");
+            vCell.Style.Font.FontColor       = GreenHeader;
             vCell.Style.Fill.BackgroundColor = LightGreen;
             vCell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
         }

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
+using PayrollSystem.Application.Services;
 using PayrollSystem.Infrastructure.Persistence;
 using PayrollSystem.Presentation.Services;
 using System;
@@ -71,11 +72,11 @@ namespace PayrollSystem.Presentation.Views
                     var itemIds = g.SelectMany(r => r.Items).Select(i => i.Id).ToHashSet();
                     var lines = allLines.Where(l => itemIds.Contains(l.PayrollRunItemId)).ToList();
 
-                    var paye = Sum(lines, "PAYE");
-                    var eti = Sum(lines, "ETI - Employer Credit");
-                    var uifEmp = Sum(lines, "UIF - Employee");
-                    var uifEr = Sum(lines, "UIF - Employer");
-                    var sdl = Sum(lines, "SDL - Employer");
+                    var paye = Sum(lines, PayrollCalculator.DESC_PAYE);
+                    var eti = Sum(lines, PayrollCalculator.DESC_ETI);
+                    var uifEmp = Sum(lines, PayrollCalculator.DESC_UIF_EMPLOYEE);
+                    var uifEr = Sum(lines, PayrollCalculator.DESC_UIF_EMPLOYER);
+                    var sdl = Sum(lines, PayrollCalculator.DESC_SDL_EMPLOYER);
                     var emp201Total = Math.Max(0, paye - eti) + uifEmp + uifEr + sdl;
                     if (emp201Total < 0) emp201Total = 0;
 
