@@ -150,7 +150,7 @@ public partial class MainWindow : Window
         => OpenWindow<Emp501ReportWindow>();
 
     private void BtnIrp5_Click(object sender, RoutedEventArgs e)
-        => OpenWindow<Views.Irp5CertificatesWindow>();
+        => OpenWindow<Irp5CertificatesWindow>();
 
     private void BtnLeaveRequests_Click(object sender, RoutedEventArgs e)
         => OpenWindow<LeaveRequestWindow>(w => w.SetCurrentUser(_currentUser?.Username ?? "Admin"));

@@ -37,7 +37,7 @@ namespace PayrollSystem.Presentation.Views
         {
             try
             {
-                db.AuditLogs.Add(new PayrollSystem.Domain.Entities.AuditLog
+                db.AuditLogs.Add(new AuditLog
                 {
                     Id = Guid.NewGuid(),
                     TimestampUtc = DateTime.UtcNow,
