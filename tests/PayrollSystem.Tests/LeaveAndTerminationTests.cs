@@ -72,7 +72,7 @@ public class LeaveAndTerminationTests
 
         // The Termination Summary window casts each reason's Tag to TerminationReason.
         var xaml = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-            "002_PayrollSystemPresentation", "src", "PayrollSystem.Presentation", "Views", "TerminationSummaryWindow.xaml"));
+            "src", "PayrollSystem.Presentation", "Views", "TerminationSummaryWindow.xaml"));
         var reasons = xaml.Descendants().Where(x => x.Name.LocalName == "ComboBoxItem" && x.Attribute("Tag") != null)
             .ToDictionary(x => (string)x.Attribute("Content")!, x => (TerminationReason)int.Parse((string)x.Attribute("Tag")!));
         Assert.Equal(TerminationReason.Resignation, reasons["Resignation"]);
